@@ -1,0 +1,10 @@
+namespace ZenneLia.Communicators.InnerRep.Request
+{
+    public class RemoveEmployeeBiometricsRequest
+    {
+        /// <summary>
+        /// Nullable list of 64-bit ids; null and empty are distinct states.
+        /// </summary>
+        public List<Int64>? Employees { get; set; }
+    }
+}

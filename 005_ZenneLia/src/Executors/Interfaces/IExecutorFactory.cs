@@ -1,0 +1,11 @@
+using DORBETRAData.Entity.Models;
+
+namespace ZenneLia.Executors.Interfaces;
+
+public interface IExecutorFactory
+{
+    /// <summary>
+    /// Returns an executor already set up for the given machine.
+    /// </summary>
+    IExecutor GetInstance(Machine machine);
+}

@@ -1,0 +1,5 @@
+using System.Text.Json.Serialization;
+using DORBETRACore.Integrations.CollectorMachine.Models;
+using SocketIOClient;
+
+namespace ZenneLia.Socket.Output;
