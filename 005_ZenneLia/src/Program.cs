@@ -2,7 +2,7 @@ using CliWrap;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
-using DORBETRAData.Utils.ExtensionsMethods;
+using PSWData.Utils.ExtensionsMethods;
 using ZenneLia;
 using ZenneLia.Communicators.IdClass.Interfaces;
 using ZenneLia.Communicators.IdClass;
@@ -67,7 +67,7 @@ class Program
             .UseContentRoot(AppContext.BaseDirectory)
             .ConfigureServices(services =>
         {
-            services.RegisterDorbetraDataServices();
+            services.RegisterPswDataServices();
             
             services.AddHostedService<Worker>();
             services.AddHostedService<QueueTaskOrchestrator>();

@@ -1,5 +1,5 @@
-using DORBETRACore;
-using DORBETRAData.Entity.Models;
+using PSWCore;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.InnerRep.Interfaces;
 using ZenneLia.Communicators.InnerRep;
 using ZenneLia.Executors.Interfaces;
@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 using ZenneLia.Communicators.InnerRep.Request;
 using ZenneLia.Utils.Configurations;
 using Sdk_Inner_Rep;
-using Constant = DORBETRACore.Constant;
+using Constant = PSWCore.Constant;
 
 namespace ZenneLia.Executors
 {

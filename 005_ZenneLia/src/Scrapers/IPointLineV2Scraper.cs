@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.IPointLineV2.Interfaces;
 using ZenneLia.Communicators.IPointLineV2;
 using ZenneLia.Scrapers.Interfaces;

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using DORBETRAData.Entity.Models;
-using RepCid.Utils;
+using PSWData.Entity.Models;
 using System;
 using System.Threading.Tasks;
 using ZenneLia.Communicators.IdClassFacial;

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.IdClass;
 using ZenneLia.Communicators.IdClass.Interfaces;
 using ZenneLia.Communicators.IdClass.Response;

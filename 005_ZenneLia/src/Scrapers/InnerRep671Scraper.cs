@@ -1,12 +1,8 @@
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.InnerRep671;
 using ZenneLia.Communicators.InnerRep671.Interfaces;
-using ZenneLia.Core;
-using ZenneLia.Core.Exceptions.Api;
 using ZenneLia.Scrapers.Interfaces;
 using ZenneLia.Services.Interfaces;
-using ZenneLia.SocketEvents.Notifiers.Base;
-using ZenneLia.SocketEvents.Notifiers.Record;
 using ZenneLia.Utils.Configurations;
 using ZenneLia.Utils.ExtensionMethods;
 using ZenneLia.Utils.Tasks;

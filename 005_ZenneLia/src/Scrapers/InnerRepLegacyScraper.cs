@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.InnerRepLegacy.Interfaces;
 using ZenneLia.Scrapers.Interfaces;
 using ZenneLia.Services.Interfaces;
@@ -7,7 +7,6 @@ using ZenneLia.Utils;
 using ZenneLia.Utils.Tasks;
 using ZenneLia.Utils.Configurations;
 using ZenneLia.Utils.ExtensionMethods;
-using ZenneLia.Utils.Strings;
 
 namespace ZenneLia.Scrapers
 {

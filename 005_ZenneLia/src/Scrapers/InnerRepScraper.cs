@@ -1,4 +1,4 @@
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Communicators.InnerRep.Interfaces;
 using ZenneLia.Communicators.InnerRep;
 using ZenneLia.Scrapers.Interfaces;
@@ -6,7 +6,7 @@ using ZenneLia.Services.Interfaces;
 using ZenneLia.Utils.ExtensionMethods;
 using ZenneLia.Utils.Configurations;
 using ZenneLia.Utils.Tasks;
-using DORBETRAData.Entity;
+using PSWData.Entity;
 
 namespace ZenneLia.Scrapers
 {
@@ -319,7 +319,7 @@ namespace ZenneLia.Scrapers
                 var recordsRecovered = new Dictionary<int, int>();
                 if (afd.Count > 0)
                 {
-                    List<DORBETRAData.Entity.Models.Record> records = new();
+                    List<PSWData.Entity.Models.Record> records = new();
                     int? currentExpedtedNsr = initialNsr;
                     foreach (string item in afd)
                     {
@@ -390,7 +390,7 @@ namespace ZenneLia.Scrapers
                             {
                                 string identifierData = AfdLegacyDataParser.ExtractPis(item);
 
-                                records.Add(new DORBETRAData.Entity.Models.Record
+                                records.Add(new PSWData.Entity.Models.Record
                                 {
                                     Machine = _machine.Id,
                                     DorbetraMachine = _machine.MachineId,

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Scrapers.Interfaces;
 using ZenneLia.Utils.ExtensionMethods;
 

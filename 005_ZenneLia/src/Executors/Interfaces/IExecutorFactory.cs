@@ -1,4 +1,4 @@
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 
 namespace ZenneLia.Executors.Interfaces;
 

@@ -1,4 +1,4 @@
-using DORBETRAData.Entity.Models;
+using PSWData.Entity.Models;
 using ZenneLia.Socket.Input;
 
 namespace ZenneLia.Services.Interfaces;

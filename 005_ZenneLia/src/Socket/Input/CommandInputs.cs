@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using DORBETRACore.Integrations.CollectorMachine.Models;
 
 namespace ZenneLia.Socket.Input;
 

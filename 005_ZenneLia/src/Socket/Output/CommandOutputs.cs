@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using DORBETRACore.Integrations.CollectorMachine.Models;
 
 namespace ZenneLia.Socket.Output;
 

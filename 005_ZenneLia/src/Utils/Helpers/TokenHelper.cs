@@ -1,6 +1,6 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Text.Json;
-using DORBETRACore.Models;
+using PSWCore.Models;
 using ZenneLia.Utils.Configurations;
 
 namespace ZenneLia.Utils.Helpers;

@@ -1,4 +1,3 @@
-using ZenneLia.Model;
 using System.Collections.Generic;
 
 namespace ZenneLia.Communicators.IdX.Response

@@ -1,3 +1,5 @@
+using ZenneLia.Communicators.InnerRep;
+
 namespace ZenneLia.Communicators.InnerRep671.Interfaces;
 
 /// <summary>
