@@ -61,9 +61,59 @@ class Program
             Console.WriteLine("Error on check if is Windows Service: " + e.Message);
         }
 
+        var builder = CreateHostBuilder(args);
+        
+
+        // Any single argument ends the process here without starting the host, even one that is
+        // neither /Install nor /Uninstall. Two or more arguments, or none, fall through to run the
+        // host.
+        if (args != null && args.Length == 1)
+        {
+            var pathToExe = Path.Combine(AppContext.BaseDirectory, "ZenneLia.exe");
+            // DirectoryInfo.Name on a file path gives the last segment, so the service is named
+            // "ZenneLia.exe", extension included. Install and uninstall derive it the same way, so
+            // the names match.
+            string serviceName = new DirectoryInfo(pathToExe).Name.ToString();
+            if (args[0] == "/Install")
+            {
+                // "sc create" exits non-zero if a service with this name already exists, which
+                // throws here.
+                await Cli
+                    .Wrap("sc")
+                    .WithArguments(new[] { "create", serviceName, $"binPath={pathToExe}", "start=auto" } )
+                    .ExecuteAsync();
+            }
+            else if (args[0] == "/Uninstall")
+            {
+                // CliWrap throws on a non-zero exit code by default. If "sc stop" fails, for
+                // example because the service is not running, "sc delete" is not reached.
+                await Cli
+                    .Wrap("sc")
+                    .WithArguments(new[] { "stop", serviceName })
+                    .ExecuteAsync();
+
+                await Cli
+                    .Wrap("sc")
+                    .WithArguments(new[] { "delete", serviceName })
+                    .ExecuteAsync();
+            }
+
+            return;
+        }
+
+        // The host is built only after the argument check, so install and uninstall never
+        // construct the services.
+        var host = builder.Build();
+
+        // This blocks until the host shuts down.
+        host.Run();
+    }
+
+    public static IHostBuilder CreateHostBuilder(string[] args)
+    {
         // The content root is the executable's folder, so configuration files are found there even
         // when the working directory was not changed.
-        var builder = Host.CreateDefaultBuilder(args)
+        return Host.CreateDefaultBuilder(args)
             .UseContentRoot(AppContext.BaseDirectory)
             .ConfigureServices(services =>
         {
@@ -149,50 +199,5 @@ class Program
 
         }).UseSerilog((hostingContext, services, loggerConfiguration) => loggerConfiguration.ReadFrom.Configuration(hostingContext.Configuration))
         .UseWindowsService();
-        
-
-        // Any single argument ends the process here without starting the host, even one that is
-        // neither /Install nor /Uninstall. Two or more arguments, or none, fall through to run the
-        // host.
-        if (args != null && args.Length == 1)
-        {
-            var pathToExe = Path.Combine(AppContext.BaseDirectory, "ZenneLia.exe");
-            // DirectoryInfo.Name on a file path gives the last segment, so the service is named
-            // "ZenneLia.exe", extension included. Install and uninstall derive it the same way, so
-            // the names match.
-            string serviceName = new DirectoryInfo(pathToExe).Name.ToString();
-            if (args[0] == "/Install")
-            {
-                // "sc create" exits non-zero if a service with this name already exists, which
-                // throws here.
-                await Cli
-                    .Wrap("sc")
-                    .WithArguments(new[] { "create", serviceName, $"binPath={pathToExe}", "start=auto" } )
-                    .ExecuteAsync();
-            }
-            else if (args[0] == "/Uninstall")
-            {
-                // CliWrap throws on a non-zero exit code by default. If "sc stop" fails, for
-                // example because the service is not running, "sc delete" is not reached.
-                await Cli
-                    .Wrap("sc")
-                    .WithArguments(new[] { "stop", serviceName })
-                    .ExecuteAsync();
-
-                await Cli
-                    .Wrap("sc")
-                    .WithArguments(new[] { "delete", serviceName })
-                    .ExecuteAsync();
-            }
-
-            return;
-        }
-
-        // The host is built only after the argument check, so install and uninstall never
-        // construct the services.
-        var host = builder.Build();
-
-        // This blocks until the host shuts down.
-        host.Run();
     }
 }

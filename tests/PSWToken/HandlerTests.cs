@@ -4,8 +4,6 @@ using PSWToken;
 
 namespace Tests.PSWToken;
 
-// The working folder is process-wide: these tests must not run beside others that change it.
-[Collection("CurrentDirectory")]
 public class HandlerTests : IDisposable
 {
     private readonly string _previous = Directory.GetCurrentDirectory();
