@@ -25,7 +25,7 @@ public class Employer
     public string Location { get; set; } = "";
 }
 
-public class Clock
+public partial class Clock
 {
     public object Sync { get; } = new();
     public int Port { get; set; }

@@ -9,6 +9,7 @@ namespace Devices;
 public static partial class DeviceHost
 {
     static partial void MapInnerRep(WebApplication app, Clock clock);
+    static partial void MapInnerRepService(WebApplication app, Clock clock);
     static partial void MapIdClass(WebApplication app, Clock clock);
     static partial void MapIdX(WebApplication app, Clock clock);
     static partial void MapIPointLine(WebApplication app, Clock clock);
@@ -26,6 +27,7 @@ public static partial class DeviceHost
         app.MapGet("/tester/state", () => Results.Ok(clock));
 
         MapInnerRep(app, clock);
+        MapInnerRepService(app, clock);
         MapIdClass(app, clock);
         MapIdX(app, clock);
         MapIPointLine(app, clock);
