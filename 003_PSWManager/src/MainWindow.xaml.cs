@@ -306,10 +306,10 @@ public partial class MainWindow : Window
 
             // ativa
             bool confirm = true;
-            // A non-empty ClientIdentifier different from this collector's token means another
+            // A non-empty ClientIdentifier different from this collector's identifier means another
             // communicator holds the device. Activating here takes it over, so the user must
             // confirm.
-            if (modelView.ClientIdentifier != null && !modelView.ClientIdentifier.Equals(string.Empty) && !Configuration.Token.Equals(modelView.ClientIdentifier))
+            if (modelView.ClientIdentifier != null && !modelView.ClientIdentifier.Equals(string.Empty) && !Configuration.Identifier.Equals(modelView.ClientIdentifier))
             {
                 var result =
                     MessageBox.Show(

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using PSWData.Entity;
 using PSWData.Entity.Models;
+using Record = PSWData.Entity.Models.Record;
 using ZenneLia.Executors.Interfaces;
 using ZenneLia.Scrapers.Interfaces;
 using ZenneLia.Services.Interfaces;

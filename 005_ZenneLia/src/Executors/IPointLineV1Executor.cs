@@ -144,7 +144,7 @@ namespace ZenneLia.Executors
                     case CommandTypes.SEND_MACHINE_EMPLOYEE:
                         await Task.Run(async () =>
                         {
-                            var input = command.data.TryDeserialize<CmdAddMachineEmployeeInput>();
+                            var input = ((object)command.data).TryDeserialize<CmdAddMachineEmployeeInput>();
 
                             // Only the first entry for each pis is kept; entries with a null pis
                             // collapse into one, which is then sent with Pis "0".
@@ -192,7 +192,7 @@ namespace ZenneLia.Executors
                     case CommandTypes.REMOVE_MACHINE_EMPLOYEE:
                         await Task.Run(async () =>
                         {
-                            var input = command.data.TryDeserialize<CmdRemoveMachineEmployeeInput>();
+                            var input = ((object)command.data).TryDeserialize<CmdRemoveMachineEmployeeInput>();
 
                             // Remover possíveis índices duplicados
                             var mapped = input.employees
@@ -215,7 +215,7 @@ namespace ZenneLia.Executors
                         {
                             // commandData may be null; every use below goes through ?. so a
                             // missing payload behaves as logs = false.
-                            var commandData = command.data.TryDeserialize<CmdGetMachineStatusInputData>();
+                            var commandData = ((object)command.data).TryDeserialize<CmdGetMachineStatusInputData>();
 
                             bool connected = false;
 
@@ -333,7 +333,7 @@ namespace ZenneLia.Executors
                     case CommandTypes.UPDATE_MACHINE_DST:
                         await Task.Run(async () =>
                         {
-                            var inputData = command.data.TryDeserialize<CmdUpdateMachineDstInput>();
+                            var inputData = ((object)command.data).TryDeserialize<CmdUpdateMachineDstInput>();
 
                             var updateMachineDstRequest = new UpdateMachineDstRequest
                             {
@@ -378,7 +378,7 @@ namespace ZenneLia.Executors
                     case CommandTypes.UPDATE_MACHINE_EMPLOYER:
                         await Task.Run(async () =>
                         {
-                            var inputData = command.data.TryDeserialize<CmdUpdateEmployerInputData>();
+                            var inputData = ((object)command.data).TryDeserialize<CmdUpdateEmployerInputData>();
 
                             var employerRequest = new UpdateEmployerRequest
                             {

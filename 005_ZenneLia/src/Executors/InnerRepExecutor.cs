@@ -156,7 +156,7 @@ namespace ZenneLia.Executors
                         {
                             // Duplicates by pis are dropped, keeping the first entry, so one PIS
                             // is sent to the device only once.
-                            var machineEmployeeCommands = command.data.TryDeserialize<CmdAddMachineEmployeeInput>();
+                            var machineEmployeeCommands = ((object)command.data).TryDeserialize<CmdAddMachineEmployeeInput>();
                             
                             // Distinct
                             var reducedList = machineEmployeeCommands.employees.DistinctBy(x => x.pis).ToList();
@@ -194,7 +194,7 @@ namespace ZenneLia.Executors
                         {
                             // Only employees already on the device that hold at least one template
                             // are sent for biometric removal; unknown PIS values are ignored.
-                            var cmdRemoveMachineEmployeeInput = command.data.TryDeserialize<CmdRemoveMachineEmployeeInput>();
+                            var cmdRemoveMachineEmployeeInput = ((object)command.data).TryDeserialize<CmdRemoveMachineEmployeeInput>();
 
                             var pisToCheck = cmdRemoveMachineEmployeeInput.employees.Distinct().ToList();
 
@@ -241,7 +241,7 @@ namespace ZenneLia.Executors
                             // PIS values not present on the device are filtered out before the
                             // remove request; the request is sent even when the resulting list is
                             // empty.
-                            var cmdRemoveMachineEmployeeInput = command.data.TryDeserialize<CmdRemoveMachineEmployeeInput>();
+                            var cmdRemoveMachineEmployeeInput = ((object)command.data).TryDeserialize<CmdRemoveMachineEmployeeInput>();
 
                             var pisToCheck = cmdRemoveMachineEmployeeInput.employees.Distinct().ToList();
 
@@ -272,7 +272,7 @@ namespace ZenneLia.Executors
 
                         await Task.Run(async () =>
                         {
-                            var commandData = command.data.TryDeserialize<CmdGetMachineStatusInputData>();
+                            var commandData = ((object)command.data).TryDeserialize<CmdGetMachineStatusInputData>();
                             
                             // A login failure is caught here so the status reply is still built,
                             // with connected = false.
@@ -487,7 +487,7 @@ namespace ZenneLia.Executors
                         {
                             // The result sent back is the period the communicator returns, not the
                             // input, so the server sees what the device now holds.
-                            var inputData = command.data.TryDeserialize<CmdUpdateMachineDstInput>();
+                            var inputData = ((object)command.data).TryDeserialize<CmdUpdateMachineDstInput>();
                             var updateMachineDstRequest = new UpdateMachineDstRequest()
                             {
                                 StartDateTime = inputData.start,
@@ -532,7 +532,7 @@ namespace ZenneLia.Executors
 
                         await Task.Run(async () =>
                         {
-                            var inputData = command.data.TryDeserialize<CmdUpdateEmployerInputData>();
+                            var inputData = ((object)command.data).TryDeserialize<CmdUpdateEmployerInputData>();
                             var updateEmployerRequest = new UpdateEmployerRequest()
                             {
                                 Name = inputData.name,

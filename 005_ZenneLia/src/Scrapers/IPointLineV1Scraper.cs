@@ -8,6 +8,7 @@ using ZenneLia.Utils.Configurations;
 using ZenneLia.Utils.ExtensionMethods;
 using ZenneLia.Utils.Tasks;
 using ZenneLia.Communicators.IPointLineV1.Response;
+using ZenneLia.Utils.Enums;
 
 namespace ZenneLia.Scrapers
 {
@@ -337,7 +338,7 @@ namespace ZenneLia.Scrapers
                             // Every typed line is counted per type, but only regular punches
                             // become stored records. Other types still move the saved position to
                             // the response's last NSR, so they are not requested again.
-                            if ((int)nsrType != (int)EquipmentRecordType.RegularRecord)
+                            if ((int)nsrType != (int)NsrType.RECORD)
                             {
                                 lastSavedNsr = response.LastNsr;
                                 continue;
@@ -383,7 +384,7 @@ namespace ZenneLia.Scrapers
 
                 // Observers receive the number of regular punches only, not the number of lines
                 // read. The value is 0 when nothing new came back.
-                var recoveredRecords = recordsByType.GetValueSafely((int)EquipmentRecordType.RegularRecord);
+                var recoveredRecords = recordsByType.GetValueSafely((int)NsrType.RECORD);
                 this.NotifyObservers(recoveredRecords);
             }
             catch (Exception)

@@ -198,9 +198,9 @@ namespace ZenneLia.Scrapers
             foreach (KeyValuePair<string, RecoverRecordsCallBack> entry in onlyObservers)
             {
                 entry.Value.Invoke(
-                    sender: this,
+                    scraper: this,
                     observerId: entry.Key,
-                    recoveredRecordsTotal: recoveredRecords
+                    recoveredRecords: recoveredRecords
                 );
             }
         }
@@ -439,11 +439,11 @@ namespace ZenneLia.Scrapers
 
                         lastCheckedNsr = (lastCheckedNsr == null) ? null : (lastCheckedNsr + 1);
 
-                        // Characters 9 to 18 of the raw line are read as the entry type. Type 3 is
+                        // Character 9 (the tenth) of the raw line is read as the entry type. Type 3 is
                         // the only type stored as a Record, types 2, 4, 5 and 6 are only logged,
                         // and other types are only counted. A blank field skips counting, but the
                         // NSR sequence has already been checked.
-                        string nsrType = afdRaw.JSubstring(startIndex: 9, length: 10);
+                        string nsrType = afdRaw.JSubstring(9, 10);
 
                         if (!nsrType.Equals(String.Empty))
                         {

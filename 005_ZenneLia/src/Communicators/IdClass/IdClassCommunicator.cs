@@ -114,9 +114,9 @@ public class IdClassCommunicator : IIdClassCommunicator
 
             Guid stamp = Guid.NewGuid();
             string identifier = GetConnectionIdentifier();
-            _queue.Queue(identifier: identifier, stamp: stamp, sessionExpiration: 35000);
+            _queue.Queue(identifier: identifier, guid: stamp, expiration: 35000);
                 
-            while (!_queue.CanRun(identifier: identifier, stamp: stamp))
+            while (!_queue.CanRun(identifier: identifier, guid: stamp))
             {
                 await Task.Delay(millisecondsDelay: _queue.Interval, cancellationToken: _queue.StoppingToken)
                     .SafeDelay();
@@ -128,7 +128,7 @@ public class IdClassCommunicator : IIdClassCommunicator
             }
             finally
             {
-                _queue.Dispose(identifier: identifier, stamp: stamp);
+                _queue.Dispose(identifier: identifier, guid: stamp);
             }
         }
     }
@@ -214,7 +214,7 @@ public class IdClassCommunicator : IIdClassCommunicator
         if (_is671Version)
         {
             var timeZone = TimeZoneInfo.Local;
-            timeZone.GetUtcOffset(now).ToString();
+            timezone = timeZone.GetUtcOffset(now).ToString();
         }
         
         var payload = new MachineDatetimeResponse()
@@ -502,9 +502,9 @@ public class IdClassCommunicator : IIdClassCommunicator
     {
         var stamp = Guid.NewGuid();
         var identifier = GetConnectionIdentifier();
-        _queue.Queue(identifier: identifier, stamp: stamp, sessionExpiration: 35000);
+        _queue.Queue(identifier: identifier, guid: stamp, expiration: 35000);
                 
-        while (!_queue.CanRun(identifier: identifier, stamp: stamp))
+        while (!_queue.CanRun(identifier: identifier, guid: stamp))
         {
             await Task.Delay(millisecondsDelay: _queue.Interval, cancellationToken: _queue.StoppingToken)
                 .SafeDelay();
@@ -516,7 +516,7 @@ public class IdClassCommunicator : IIdClassCommunicator
         }
         finally
         {
-            _queue.Dispose(identifier: identifier, stamp: stamp);
+            _queue.Dispose(identifier: identifier, guid: stamp);
         }
     }
     
@@ -553,7 +553,7 @@ public class IdClassCommunicator : IIdClassCommunicator
 
             _logger.LogError("[IDClass Comm] Falha na requisição com o equipamento [" + GetConnectionIdentifier() + "]: " + endpoint + " - " + responseContent + " - " + loggedPayload);
             
-            throw new MachineRuntimeException(message: responseContent);
+            throw new MachineRuntimeException(error: responseContent);
         }
         catch(System.InvalidOperationException e) {
             _logger.LogError("[IDClass Comm] Falha ao executar a requisição " + endpoint + " [" + GetConnectionIdentifier() + "]: " + e.Message);

@@ -20,10 +20,5 @@ namespace ZenneLia.Communicators.InnerRepLegacy.Response
         public string? Bars { get; set; }
         public string? Code { get; set; }
         public string? Password { get; set; }
-        /// <summary>
-        /// The two template slots are separate strings here, unlike the request's list.
-        /// </summary>
-        public string? Template1 { get; set; }
-        public string? Template2 { get; set; }
     }
 }
