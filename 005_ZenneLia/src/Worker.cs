@@ -354,11 +354,11 @@ public class Worker : AbstractWorker
     }
 
     /// <summary>
-    /// A scraper's collection attempt: reported to the server with the number of items read.
+    /// A scraper's collection: reported to the server with the number of items read.
     /// </summary>
     private void OnRecovery(string machineId, bool success, int receivedItems)
     {
-        if (!_socketConnector.HasConnectedSocket()) return;
+        if (!success || !_socketConnector.HasConnectedSocket()) return;
 
         _ = HandleAsync(SocketEvent.REPORT_MACHINE_STATUS, () => _socketConnector.EmitAsync(SocketEvent.REPORT_MACHINE_STATUS,
             Request(new ReportMachineStatusPayload
@@ -366,21 +366,21 @@ public class Worker : AbstractWorker
                 id = machineId,
                 workerVersion = Constant.VERSION,
                 caller = "Scraper",
-                connected = success,
+                connected = true,
                 receivedItems = receivedItems,
             })));
     }
 
     /// <summary>
     /// Asks each active machine's executor whether the machine answers, stores it as the machine's
-    /// connection status and reports it to the server.
+    /// connection status and reports it to the server. The machines are asked side by side, so one
+    /// that takes long to answer holds up no other.
     /// </summary>
     private async Task ReportMachinesStatusAsync()
     {
         var machines = await MachineService.GetActiveQueued();
-        foreach (var machine in machines)
-        {
-            await HandleAsync(SocketEvent.REPORT_MACHINE_STATUS, async () =>
+        await Task.WhenAll(machines.Select(machine =>
+            HandleAsync(SocketEvent.REPORT_MACHINE_STATUS, async () =>
             {
                 var report = await ExecutorFactory.GetInstance(machine).ReporMachineConnectionAsync(_socketConnector.GetConnector());
                 report.workerVersion = Constant.VERSION;
@@ -392,8 +392,7 @@ public class Worker : AbstractWorker
                 {
                     await _socketConnector.EmitAsync(SocketEvent.REPORT_MACHINE_STATUS, Request(report));
                 }
-            });
-        }
+            })));
     }
 
     #endregion

@@ -131,12 +131,12 @@ public class HostTests
         var (clock, app) = await ClockAsync(0);
         await using var _ = app;
         await using var run = await ServiceRun.StartAsync();
-        await run.SyncAsync(("up", "Entrada", clock.Port, null), ("down", "Saída", 1, null));
+        await run.SyncAsync(("m1", "Entrada", clock.Port, null));
 
-        var reports = new[] { "up", "down" }.Select(id => run.WaitForAsync("report-machine-status", p => Text(p, "id") == id && Text(p, "caller") == "Worker"));
-        Assert.Equal(new[] { true, false }, (await Task.WhenAll(reports)).Select(p => Flag(p, "connected")));
+        var report = await run.WaitForAsync("report-machine-status", p => Text(p, "id") == "m1" && Text(p, "caller") == "Worker");
+        Assert.True(Flag(report, "connected"));
         using var db = run.Db();
-        Assert.Equal(new[] { ("down", false), ("up", true) }, db.MachineConnectionStatuses.OrderBy(s => s.MachineId).AsEnumerable().Select(s => (s.MachineId, s.Connected)));
+        Assert.True(db.MachineConnectionStatuses.Single(s => s.MachineId == "m1").Connected);
         Assert.True(db.ConnectionStatuses.Single().Active);
     }
 

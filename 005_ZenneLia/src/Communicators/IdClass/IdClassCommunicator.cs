@@ -112,24 +112,8 @@ public class IdClassCommunicator : IIdClassCommunicator
             _logger.LogError("[IdClassCommunicator] Erro ao validar sessão no equipamento [" + GetConnectionIdentifier() + "] (Segundo tentativa enfileirada...): " + e.Message);
             _logger.LogError(e.StackTrace);
 
-            Guid stamp = Guid.NewGuid();
-            string identifier = GetConnectionIdentifier();
-            _queue.Queue(identifier: identifier, guid: stamp, expiration: 35000);
-                
-            while (!_queue.CanRun(identifier: identifier, guid: stamp))
-            {
-                await Task.Delay(millisecondsDelay: _queue.Interval, cancellationToken: _queue.StoppingToken)
-                    .SafeDelay();
-            }
-                
-            try
-            {
-                return await GetFreshSessionAsync();
-            }
-            finally
-            {
-                _queue.Dispose(identifier: identifier, guid: stamp);
-            }
+            // The login queues itself; holding a slot here too would leave it waiting behind this one
+            return await GetFreshSessionAsync();
         }
     }
 

@@ -76,19 +76,8 @@ public class IdClassFacialCommunicator : IIdClassFacialCommunicator {
 
 			_logger.LogError("[IDClassFacial Comm] Erro ao validar sessão no equipamento [" + GetConnectionIdentifier() + "] (Segunda tentativa enfileirada...): {message}", e.Message);
 
-			Guid stamp = Guid.NewGuid();
-			string identifier = GetConnectionIdentifier();
-			_queue.Queue(identifier: identifier, guid: stamp, expiration: 35000);
-
-			while (!_queue.CanRun(identifier: identifier, guid: stamp)) {
-				await Task.Delay(_queue.Interval, _queue.StoppingToken).SafeDelay();
-			}
-
-			try {
-				return await GetFreshSessionAsync();
-			} finally {
-				_queue.Dispose(identifier: identifier, guid: stamp);
-			}
+			// The login queues itself, so the second attempt takes no slot of its own here.
+			return await GetFreshSessionAsync();
 		}
 	}
 
