@@ -401,17 +401,23 @@ public class Worker : AbstractWorker
 
     /// <summary>
     /// Serves the manager: each connection sends one line "COMMAND|||json" and reads one line back,
-    /// "RECEIVED" or the error text the manager shows.
+    /// "RECEIVED" or the error text the manager shows. The next instance of the pipe listens before
+    /// the answered one closes, so a client that connects in between is not turned away.
     /// </summary>
     private async Task ServePipeAsync(CancellationToken stoppingToken)
     {
+        NamedPipeServerStream NewPipeServer() => new(ServicePipeName, PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+        NamedPipeServerStream? next = null;
         while (!stoppingToken.IsCancellationRequested)
         {
+            var pipeServer = next ?? NewPipeServer();
+            next = null;
             try
             {
-                await using var pipeServer = new NamedPipeServerStream(ServicePipeName, PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipeServer.WaitForConnectionAsync(stoppingToken);
+                next = NewPipeServer();
 
                 var reader = new StreamReader(pipeServer);
                 var writer = new StreamWriter(pipeServer);
@@ -423,13 +429,18 @@ public class Worker : AbstractWorker
             }
             catch (OperationCanceledException)
             {
-                return;
             }
             catch (Exception e)
             {
                 _logger.LogError("[Worker] Erro na comunicação com o gerenciador: {error}", e.Message);
             }
+            finally
+            {
+                await pipeServer.DisposeAsync();
+            }
         }
+
+        next?.Dispose();
     }
 
     private async Task<string> HandlePipeCommandAsync(string line)

@@ -69,7 +69,7 @@ public abstract class InnerRepPlusBase
     }
 
     /// <summary>dd/MM/yyyy HH:mm:ss, or empty when the clock was not read</summary>
-    public string LerRelogio() => ClockTime?.ToString("dd/MM/yyyy HH:mm:ss") ?? "";
+    public string LerRelogio() => ClockTime?.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 
     public int SolicitarInformacoesRep()
     {

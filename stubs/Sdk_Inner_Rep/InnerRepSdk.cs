@@ -47,5 +47,5 @@ public partial class InnerRepSdk
     }
 
     /// <summary>dd/MM/yyyy HH:mm:ss, or empty when the clock was not read</summary>
-    public string LeRelogio() => ClockTime?.ToString("dd/MM/yyyy HH:mm:ss") ?? "";
+    public string LeRelogio() => ClockTime?.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 }

@@ -10,8 +10,8 @@ using ZenneLia.Utils.ExtensionMethods;
 namespace ZenneLia.Communicators.InnerRep671
 {
     /// <summary>
-    /// Talks to an Inner Rep clock (Portaria 671, employees keyed by CPF) through the InnerRepPlus_V5 session, one
-    /// call at a time per clock through the queue.
+    /// Talks to an Inner Rep clock of Portaria 671 (employees keyed by CPF) through the InnerRepPlus_V5
+    /// session, one call at a time per clock through the queue.
     /// </summary>
     public class InnerRep671Communicator : IInnerRep671Communicator
     {
