@@ -233,7 +233,7 @@ public class InnerRepCommandTests : IClassFixture<ServiceFixture>
         Assert.Equal(("Ana", 11L, 1L), (ana.GetProperty("name").GetString(), ana.GetProperty("rfid").GetInt64(), ana.GetProperty("code").GetInt64()));
         if (model != "INNER_REP_LEG")
         {
-            Assert.Equal(2, ana.GetProperty("templates").GetArrayLength());
+            Assert.Equal(new[] { "LC_t1", "LC_t2" }, ana.GetProperty("templates").EnumerateArray().Select(t => t.GetString()));
         }
     }
 

@@ -159,13 +159,13 @@ public class HostTests
         Assert.Equal(("m1", run.Identifier, true), (Text(update, "machineId"), Text(update, "identifier"), Flag(update, "isActivating")));
         await run.WaitForAsync("report-machine-status", p => Text(p, "id") == "m1");
 
-        // The server answers with its list, where another collector holds the machine; then the manager is told
+        // The server answers with its list, where another collector holds the machine, and the manager is told
         await using var manager = new NamedPipeServerStream("psw-pipe-$" + run.Identifier + "-manager", PipeDirection.InOut);
         Assert.Equal("RECEIVED", await run.PipeAsync("SYNC_MACHINES_SETTINGS", new { }));
+        await run.WaitForAsync("sync-machines-settings");
+        Assert.False((await run.UntilAsync(db => db.Machines.Single(), m => !m.Active)).Active);
         await manager.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal("REFRESH_MACHINES_LIST", await new StreamReader(manager).ReadLineAsync());
-        await run.WaitForAsync("sync-machines-settings");
-        using (var db = run.Db()) Assert.False(db.Machines.Single().Active);
     }
 
     [Fact]

@@ -192,6 +192,14 @@ namespace ZenneLia.Communicators.InnerRep671
             var session = await GetSessionAsync();
             Check(session.SolicitarListaFuncionarios(), "Falha ao ler os funcionários do equipamento");
 
+            // Templates go back with the reader model's prefix, as the server sends them.
+            var prefix = "";
+            if (retrieveTemplates)
+            {
+                Check(session.SolicitarInformacoesRep(), "Não foi possível ler o modelo biométrico");
+                prefix = TemplatePrefix(session.LerModeloBiometrico());
+            }
+
             var response = new EmployeeResponse();
             for (var i = 0; i < session.LerQtdeListaFuncionarios(); i++)
             {
@@ -205,8 +213,8 @@ namespace ZenneLia.Communicators.InnerRep671
                     Rfid = fields[3],
                     Code = fields[4],
                     Password = fields[5],
-                    Template1 = retrieveTemplates ? fields.ElementAtOrDefault(6) : null,
-                    Template2 = retrieveTemplates ? fields.ElementAtOrDefault(7) : null,
+                    Template1 = retrieveTemplates && fields.Length > 6 ? prefix + fields[6] : null,
+                    Template2 = retrieveTemplates && fields.Length > 7 ? prefix + fields[7] : null,
                 });
             }
 
@@ -241,7 +249,7 @@ namespace ZenneLia.Communicators.InnerRep671
 
             Check(session.SolicitarInformacoesRep(), "Não foi possível ler o modelo biométrico");
             var model = session.LerModeloBiometrico().ToUpper();
-            var prefix = model switch { "LC" => "LC_", "LM" => "LM_", _ => "Nitgen_" };
+            var prefix = TemplatePrefix(model);
 
             session.InicializarListaBio();
             foreach (var employee in payload.Employees)
@@ -439,6 +447,14 @@ namespace ZenneLia.Communicators.InnerRep671
                 IsOk = status == 0,
                 StatusMessage = status switch { 0 => "Papel OK", 1 => "Pouco papel", 2 => "Sem papel", _ => "Desconhecido" },
             };
+        }
+
+        /// <summary>
+        /// The prefix of the server's templates for a reader model: "LC_", "LM_" or "Nitgen_".
+        /// </summary>
+        private static string TemplatePrefix(string model)
+        {
+            return model.ToUpper() switch { "LC" => "LC_", "LM" => "LM_", _ => "Nitgen_" };
         }
 
         private static DateTime? ParseSdkDate(string value)
