@@ -8,6 +8,12 @@ public static partial class DeviceHost
 {
     public record IPointLineDateTime(DateTime DateTime);
     public record IPointLineDst(DateTime? StartDateTime, DateTime? EndDateTime);
+    // The server's DST bounds come split, as GET_MACHINE_DST answers them; year 0 leaves the bound unset
+    public record IPointLineSplitDatetime(int Day, int Month, int Year, int Hour, int Minute, int Second)
+    {
+        public DateTime? ToDateTime() => Year == 0 ? null : new DateTime(Year, Month, Day, Hour, Minute, Second);
+    }
+    public record IPointLineDstUpdate(IPointLineSplitDatetime? StartDateTime, IPointLineSplitDatetime? EndDateTime);
     public record IPointLineEmployer(string Name, string Address, int DocumentationType, long NationalIdentity, long? Cei);
     public record IPointLineEmployee(string Pis, string Name, string Bars, string Code, string Password, bool Admin);
     public record IPointLineEmployees(List<IPointLineEmployee> Employees);
@@ -37,12 +43,12 @@ public static partial class DeviceHost
 
         api.MapGet("/dst", () => Results.Ok(IPointLineDstOf(clock)));
 
-        api.MapPut("/dst", (IPointLineDst body) =>
+        api.MapPut("/dst", (IPointLineDstUpdate body) =>
         {
             lock (clock.Sync)
             {
-                clock.DstStart = body.StartDateTime;
-                clock.DstEnd = body.EndDateTime;
+                clock.DstStart = body.StartDateTime?.ToDateTime();
+                clock.DstEnd = body.EndDateTime?.ToDateTime();
                 return Results.Ok(IPointLineDstOf(clock));
             }
         });

@@ -58,7 +58,11 @@ public class IPointLineTests(ServiceFixture fixture) : IClassFixture<ServiceFixt
     public async Task UpdateMachineDst(string model)
     {
         var (clock, machine) = await Start(model);
-        var result = await fixture.ExecuteAsync(machine, CommandType.UPDATE_MACHINE_DST, new { start = "2026-11-01T00:00:00", end = "2027-02-15T00:00:00" });
+        var result = await fixture.ExecuteAsync(machine, CommandType.UPDATE_MACHINE_DST, new
+        {
+            start = new { day = 1, month = 11, year = 2026, hour = 0, minute = 0, second = 0 },
+            end = new { day = 15, month = 2, year = 2027, hour = 0, minute = 0, second = 0 },
+        });
         Assert.True(result.success);
         Assert.Equal(new DateTime(2026, 11, 1), clock.DstStart);
         Assert.Equal(new DateTime(2027, 2, 15), clock.DstEnd);
