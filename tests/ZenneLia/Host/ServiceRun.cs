@@ -20,7 +20,7 @@ namespace Tests.ZenneLia.Host;
 public sealed class ServiceRun : IAsyncDisposable
 {
     private static readonly string[] OwnFiles = ["ZenneLia.dll", "ZenneLia.deps.json", "ZenneLia.runtimeconfig.json"];
-    private static readonly string[] LeftOut = ["appsettings.json", "appsettings.Development.json", "logs", "zennelia.db", "service-status.txt"];
+    private static readonly string[] LeftOut = ["appsettings.json", "appsettings.Development.json", "logs", "zennelia.db", "zennelia.db-wal", "zennelia.db-shm", "service-status.txt"];
     private readonly List<JsonElement> _events = new();
     private Process? _server, _service;
 
