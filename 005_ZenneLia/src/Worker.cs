@@ -252,6 +252,10 @@ public class Worker : AbstractWorker
         {
             var input = ((object)command.data)?.TryDeserialize<CmdCollectAndSaveAfdDataInput>();
             await scraper.RunScraper(true, input?.initialNsr);
+
+            // A collection already under way skips this one and tells its observers when it ends
+            if (!recovered.Task.IsCompleted && scraper.IsRecoveringActive())
+                await Task.WhenAny(recovered.Task, Task.Delay(Configuration.Worker.MachineApiTimeout));
         }
         finally
         {

@@ -59,7 +59,7 @@ public class IPointLineClient
     {
         var guid = Guid.NewGuid();
         var identifier = GetConnectionIdentifier();
-        _queue.Queue(identifier, guid);
+        _queue.Queue(identifier, guid, expiration: 90000);
 
         while (!_queue.CanRun(identifier, guid))
         {
