@@ -46,12 +46,12 @@ public class Worker : AbstractWorker
         _socketConnector = socketConnector;
     }
 
-    private IMachineService MachineService => GetRequiredService<IMachineService>(_scope, nameof(IMachineService));
-    private IConnectionStatusService ConnectionStatusService => GetRequiredService<IConnectionStatusService>(_scope, nameof(IConnectionStatusService));
-    private IMachineConnectionStatusService MachineConnectionStatusService => GetRequiredService<IMachineConnectionStatusService>(_scope, nameof(IMachineConnectionStatusService));
-    private IScraperFactory ScraperFactory => GetRequiredService<IScraperFactory>(_scope, nameof(IScraperFactory));
-    private ISenderFactory SenderFactory => GetRequiredService<ISenderFactory>(_scope, nameof(ISenderFactory));
-    private IExecutorFactory ExecutorFactory => GetRequiredService<IExecutorFactory>(_scope, nameof(IExecutorFactory));
+    private IMachineService MachineService { get; set; } = null!;
+    private IConnectionStatusService ConnectionStatusService { get; set; } = null!;
+    private IMachineConnectionStatusService MachineConnectionStatusService { get; set; } = null!;
+    private IScraperFactory ScraperFactory { get; set; } = null!;
+    private ISenderFactory SenderFactory { get; set; } = null!;
+    private IExecutorFactory ExecutorFactory { get; set; } = null!;
 
     private static string ServicePipeName => "psw-pipe-$" + Configuration.Identifier + "-service";
     private static string ManagerPipeName => "psw-pipe-$" + Configuration.Identifier + "-manager";
@@ -61,6 +61,14 @@ public class Worker : AbstractWorker
         _scope = _serviceProvider.CreateScope();
         try
         {
+            // Resolved once, before the socket and pipe handlers may use them from other threads
+            MachineService = GetRequiredService<IMachineService>(_scope, nameof(IMachineService));
+            ConnectionStatusService = GetRequiredService<IConnectionStatusService>(_scope, nameof(IConnectionStatusService));
+            MachineConnectionStatusService = GetRequiredService<IMachineConnectionStatusService>(_scope, nameof(IMachineConnectionStatusService));
+            ScraperFactory = GetRequiredService<IScraperFactory>(_scope, nameof(IScraperFactory));
+            SenderFactory = GetRequiredService<ISenderFactory>(_scope, nameof(ISenderFactory));
+            ExecutorFactory = GetRequiredService<IExecutorFactory>(_scope, nameof(IExecutorFactory));
+
             _logger.LogInformation("[Worker] Iniciando coletor {identifier} (v{version})", Configuration.Identifier, Constant.VERSION);
 
             await using (var context = _scope.ServiceProvider.GetRequiredService<PSWDataContext>())
@@ -199,6 +207,7 @@ public class Worker : AbstractWorker
         _logger.LogInformation("[Worker] Comando {type} ({id}) recebido para o equipamento {machine}", command.type, command.id, command.machineId);
 
         var machine = await MachineService.FindByMachineIdQueued(command.machineId);
+        var executor = machine == null ? null : ExecutorFactory.GetInstance(machine);
 
         var received = new CmdReceivedPayload
         {
@@ -208,16 +217,17 @@ public class Worker : AbstractWorker
             date = command.date,
             type = command.type,
             trace = command.trace,
-            accepted = machine != null,
-            reason = machine == null ? "Equipamento não encontrado neste coletor" : null,
+            accepted = executor != null,
+            reason = machine == null ? "Equipamento não encontrado neste coletor"
+                : executor == null ? "Modelo de equipamento não suportado: " + machine.MachineModel : null,
         };
         await _socketConnector.EmitAsync(SocketEvent.COMMAND_RECEIVED, Request(received));
 
-        if (machine == null) return;
+        if (executor == null) return;
 
         var finished = command.type == CommandType.COLLECT_AND_SAVE_AFD_DATA
             ? await CollectAndSaveAfdDataAsync(machine, command)
-            : await ExecutorFactory.GetInstance(machine).ExecuteCommandAsync(_socketConnector.GetConnector(), command);
+            : await executor.ExecuteCommandAsync(_socketConnector.GetConnector(), command);
 
         await _socketConnector.EmitAsync(SocketEvent.COMMAND_FINISHED, Request(finished));
     }
@@ -386,7 +396,10 @@ public class Worker : AbstractWorker
         await Task.WhenAll(machines.Select(machine =>
             HandleAsync(SocketEvent.REPORT_MACHINE_STATUS, async () =>
             {
-                var report = await ExecutorFactory.GetInstance(machine).ReporMachineConnectionAsync(_socketConnector.GetConnector());
+                var executor = ExecutorFactory.GetInstance(machine);
+                if (executor == null) return;
+
+                var report = await executor.ReporMachineConnectionAsync(_socketConnector.GetConnector());
                 report.workerVersion = Constant.VERSION;
                 report.caller = nameof(Worker);
 

@@ -59,7 +59,7 @@ public partial class RepCid
 
     public RepCidDst GetDst() => Call<RepCidDst>(HttpMethod.Get, "idx/dst");
 
-    public void SetDst(DateTime start, DateTime end) => Call<JsonElement>(HttpMethod.Post, "idx/dst", new RepCidDst { Start = start, End = end });
+    public void SetDst(DateTime? start, DateTime? end) => Call<JsonElement>(HttpMethod.Post, "idx/dst", new RepCidDst { Start = start, End = end });
 
     public void SetEmployer(string name, string address, int documentType, long document, long? cei) =>
         Call<JsonElement>(HttpMethod.Post, "idx/employer", new { name, address, documentType, document, cei });

@@ -11,17 +11,10 @@ namespace ZenneLia.Scrapers;
 /// </summary>
 public static class AfdDataParser
 {
-    public static int? ExtractNsrType(string data)
-    {
-        var strNsrType = data.JSubstring(9, 10);
-        // An empty type field yields null instead of a parse error.
-        return strNsrType.Equals(string.Empty) ? null : Int32.Parse(strNsrType);
-    }
+    // NSR and type stand where the legacy layout has them
+    public static int? ExtractNsrType(string data) => AfdLegacyDataParser.ExtractNsrType(data);
 
-    public static int ExtractNsr(string data)
-    {
-        return Int32.Parse(data.JSubstring(0, 9));
-    }
+    public static int ExtractNsr(string data) => AfdLegacyDataParser.ExtractNsr(data);
 
     public static string ExtractCpf(string data)
     {

@@ -8,26 +8,8 @@ namespace PSWManager.Utils.Configurations;
 /// </summary>
 public class Configuration
 {
-    private static IConfigurationRoot _config;
-
-    public static IConfigurationRoot Config
-    {
-        get
-        {
-            if (_config == null)
-            {
-                // Same file choice as PSWData.Utils.Configurations, which reads Database from it.
-                var profile = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT");
-                var configFile = "Development".Equals(profile) ? "appsettings.Development.json" : "appsettings.json";
-
-                _config = new ConfigurationBuilder()
-                    .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
-                    .AddJsonFile(configFile, optional: true, reloadOnChange: false)
-                    .Build();
-            }
-            return _config;
-        }
-    }
+    // The same file PSWData reads Database from
+    private static IConfigurationRoot Config => PSWData.Utils.Configurations.Configuration.Config;
 
     public static string Token => Config.GetValue<string>("Token");
 

@@ -59,7 +59,7 @@ public class IPointLineClient
     {
         var guid = Guid.NewGuid();
         var identifier = GetConnectionIdentifier();
-        _queue.Queue(identifier, guid, expiration: 90000);
+        _queue.Queue(identifier, guid);
 
         while (!_queue.CanRun(identifier, guid))
         {

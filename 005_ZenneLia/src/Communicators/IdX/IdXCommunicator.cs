@@ -356,9 +356,10 @@ namespace ZenneLia.Communicators.IdX
             };
         }
 
-        private static DateTime Join(MachineDatetimeResponse value)
+        // Year 0 is no date, as Split answers a period that is not set
+        private static DateTime? Join(MachineDatetimeResponse value)
         {
-            return new DateTime(value.year, value.month, value.day, value.hour, value.minute, value.second);
+            return value.year == 0 ? null : new DateTime(value.year, value.month, value.day, value.hour, value.minute, value.second);
         }
 
         private string GetConnectionIdentifier()

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Controlid;
 using ZenneLia.Communicators.IdX.Response;
 using System.Collections.Generic;
@@ -14,6 +15,6 @@ namespace ZenneLia.Communicators.IdX
         /// Static, so the cached sessions are shared by every instance and live for the whole
         /// process, keyed by host.
         /// </summary>
-        public static Dictionary<string, RepCid> LastValidSession = new Dictionary<string, RepCid>();
+        public static ConcurrentDictionary<string, RepCid> LastValidSession = new ConcurrentDictionary<string, RepCid>();
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Sdk_Inner_Rep;
 
 namespace ZenneLia.Communicators.InnerRep
@@ -7,6 +8,6 @@ namespace ZenneLia.Communicators.InnerRep
         /// <summary>
         /// Static and shared by every caller, keyed by string; Dictionary gives no thread safety.
         /// </summary>
-        public static Dictionary<string, InnerRepPlusSDK> LastValidSession = new Dictionary<string, InnerRepPlusSDK>();
+        public static ConcurrentDictionary<string, InnerRepPlusSDK> LastValidSession = new ConcurrentDictionary<string, InnerRepPlusSDK>();
     }
 }

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Sdk_Inner_Rep;
 
 namespace ZenneLia.Communicators.InnerRep671
@@ -15,7 +15,7 @@ namespace ZenneLia.Communicators.InnerRep671
         /// Shared by every caller in the process and never cleared here; keyed per clock, so a
         /// later assignment for the same key replaces the earlier session.
         /// </summary>
-        public static Dictionary<string, InnerRepPlus_V5> LastValidSession = new();
+        public static ConcurrentDictionary<string, InnerRepPlus_V5> LastValidSession = new();
 
 
     }

@@ -5,13 +5,13 @@ using System.Threading;
 namespace ZenneLia.Communicators.IPointLine.Interfaces;
 
 /// <summary>
-/// Per-device FIFO contract; the default expiration here is 15000 ms, shorter than IdClass.
+/// Per-device FIFO contract; the default expiration is the queue's 90000 ms, since the clock answers at most every 11 s.
 /// </summary>
 public interface IIPointLineQueue {
 	int Interval { get; }
 	CancellationToken StoppingToken { get; }
 
-	public void Queue(string identifier, Guid guid, int expiration = 15000);
+	public void Queue(string identifier, Guid guid, int expiration = 90000);
 	public bool CanRun(string identifier, Guid guid);
 	void Dispose(string identifier, Guid guid);
 	void Reset(string identifier);
