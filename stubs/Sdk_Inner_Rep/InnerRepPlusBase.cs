@@ -3,7 +3,7 @@
 // lists built here and sent on Enviar..., employer. Each class adds its own list members by its key.
 namespace Sdk_Inner_Rep;
 
-public abstract class InnerRepPlusBase
+public abstract partial class InnerRepPlusBase
 {
     internal sealed record ClockReply(DateTime DateTime);
     internal sealed record InfoReply(string BiometricModel, string SerialNumber, string Model, string Firmware);

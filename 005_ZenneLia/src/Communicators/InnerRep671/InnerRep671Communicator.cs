@@ -6,6 +6,7 @@ using ZenneLia.Communicators.InnerRep671.Request;
 using ZenneLia.Communicators.InnerRep671.Response;
 using ZenneLia.Socket.Output;
 using ZenneLia.Utils.ExtensionMethods;
+using static ZenneLia.Communicators.InnerRep.InnerRepSdkHelper;
 
 namespace ZenneLia.Communicators.InnerRep671
 {
@@ -18,7 +19,6 @@ namespace ZenneLia.Communicators.InnerRep671
         /// <summary>
         /// Date and time form of the SDK's clock and daylight-saving members.
         /// </summary>
-        private const string SdkDateFormat = "dd/MM/yyyy HH:mm:ss";
 
         private readonly Guid _uniqueId;
         private readonly ILogger<InnerRep671Communicator> _logger;
@@ -380,65 +380,6 @@ namespace ZenneLia.Communicators.InnerRep671
             }
         }
 
-        /// <summary>
-        /// Collection status after a request: below 2 pending, 2 a line, 3 the last line, 4 nothing
-        /// more, 5 connection lost. Pending for 10 seconds or lost throws.
-        /// </summary>
-        private static async Task<int> WaitCollectStatus(InnerRepPlus_V5 session)
-        {
-            var status = session.LerStatusColeta();
-            for (var count = 0; status < 2 && count < 1000; count++)
-            {
-                await Task.Delay(10);
-                status = session.LerStatusColeta();
-            }
-
-            if (status < 2 || status == 5)
-            {
-                throw new Exception("Não foi possível realizar a conexão com o REP (status " + status + ")");
-            }
-
-            return status;
-        }
-
-        /// <summary>
-        /// Sends again while the clock answers 4 (busy).
-        /// </summary>
-        private static async Task<int> SendWhileBusy(Func<int> send)
-        {
-            int result;
-            while ((result = send()) == 4)
-            {
-                await Task.Delay(300);
-            }
-
-            return result;
-        }
-
-        /// <summary>
-        /// Throws for an SDK result other than 0; listCode: the code is the DLL's own (not a
-        /// communication result) and is shown as is.
-        /// </summary>
-        private static void Check(int result, string message, bool listCode = false)
-        {
-            if (result != 0)
-            {
-                throw new Exception(message + ". Resultado: " + (listCode ? "(" + result + ")" : CommunicationError(result)));
-            }
-        }
-
-        private static string CommunicationError(int result)
-        {
-            return result switch
-            {
-                1 => "Houve um erro",
-                2 => "Timeout na comunicação",
-                3 => "Equipamento em repouso",
-                4 => "Aguardando comunicação",
-                _ => $"Desconhecido ({result})"
-            };
-        }
-
         private static MachinePaperStatusResponse PaperStatus(int status)
         {
             return new MachinePaperStatusResponse
@@ -447,30 +388,6 @@ namespace ZenneLia.Communicators.InnerRep671
                 IsOk = status == 0,
                 StatusMessage = status switch { 0 => "Papel OK", 1 => "Pouco papel", 2 => "Sem papel", _ => "Desconhecido" },
             };
-        }
-
-        /// <summary>
-        /// The prefix of the server's templates for a reader model: "LC_", "LM_" or "Nitgen_".
-        /// </summary>
-        private static string TemplatePrefix(string model)
-        {
-            return model.ToUpper() switch { "LC" => "LC_", "LM" => "LM_", _ => "Nitgen_" };
-        }
-
-        private static DateTime? ParseSdkDate(string value)
-        {
-            return value == "" ? null : DateTime.ParseExact(value, SdkDateFormat, CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// The server's split date and time as the SDK's text; empty for none or year 0.
-        /// </summary>
-        private static string ToSdkDate(object? value)
-        {
-            var date = value?.TryDeserialize<SplittedMachineDatetime>();
-            return date == null || date.year == 0
-                ? ""
-                : new DateTime(date.year, date.month, date.day, date.hour, date.minute, date.second).ToString(SdkDateFormat, CultureInfo.InvariantCulture);
         }
 
         private string GetConnectionIdentifier()
