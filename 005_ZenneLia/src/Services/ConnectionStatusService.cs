@@ -20,18 +20,7 @@ public class ConnectionStatusService : IConnectionStatusService
         _queueTask = queueTask;
     }
 
-    public ConnectionStatus Patch(ConnectionStatus entity, string[] fieldsToUpdate)
-    {
-        using var context = new PSWDataContext(_options);
-        var entry = context.ConnectionStatuses.Attach(entity);
-        foreach (var field in fieldsToUpdate)
-        {
-            entry.Property(field).IsModified = true;
-        }
-
-        context.SaveChanges();
-        return entity;
-    }
+    public ConnectionStatus Patch(ConnectionStatus entity, string[] fieldsToUpdate) => _options.Patch(entity, fieldsToUpdate);
 
     public Task<ConnectionStatus> PatchQueued(ConnectionStatus entity, string[] fieldsToUpdate) =>
         _queueTask.RunQueuedAsync(() => Patch(entity, fieldsToUpdate));

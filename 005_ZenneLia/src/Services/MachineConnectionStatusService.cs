@@ -21,18 +21,7 @@ public class MachineConnectionStatusService : IMachineConnectionStatusService
         _queueTask = queueTask;
     }
 
-    public MachineConnectionStatus Patch(MachineConnectionStatus entity, string[] fieldsToUpdate)
-    {
-        using var context = new PSWDataContext(_options);
-        var entry = context.MachineConnectionStatuses.Attach(entity);
-        foreach (var field in fieldsToUpdate)
-        {
-            entry.Property(field).IsModified = true;
-        }
-
-        context.SaveChanges();
-        return entity;
-    }
+    public MachineConnectionStatus Patch(MachineConnectionStatus entity, string[] fieldsToUpdate) => _options.Patch(entity, fieldsToUpdate);
 
     public Task<MachineConnectionStatus> PatchQueued(MachineConnectionStatus entity, string[] fieldsToUpdate) =>
         _queueTask.RunQueuedAsync(() => Patch(entity, fieldsToUpdate));

@@ -156,18 +156,7 @@ public class MachineService : IMachineService
 
     public Task<Machine> UpdateQueued(Machine entity) => _queueTask.RunQueuedAsync(() => Update(entity));
 
-    public Machine Patch(Machine entity, string[] fieldsToUpdate)
-    {
-        using var context = new PSWDataContext(_options);
-        var entry = context.Machines.Attach(entity);
-        foreach (var field in fieldsToUpdate)
-        {
-            entry.Property(field).IsModified = true;
-        }
-
-        context.SaveChanges();
-        return entity;
-    }
+    public Machine Patch(Machine entity, string[] fieldsToUpdate) => _options.Patch(entity, fieldsToUpdate);
 
     public Task<Machine> PatchQueued(Machine entity, string[] fieldsToUpdate) =>
         _queueTask.RunQueuedAsync(() => Patch(entity, fieldsToUpdate));

@@ -40,18 +40,7 @@ public class RecordService : IRecordService
 
     public Task<List<Record>> AddManyQueued(List<Record> entities) => _queueTask.RunQueuedAsync(() => AddMany(entities));
 
-    public Record Patch(Record entity, string[] fieldsToUpdate)
-    {
-        using var context = new PSWDataContext(_options);
-        var entry = context.Records.Attach(entity);
-        foreach (var field in fieldsToUpdate)
-        {
-            entry.Property(field).IsModified = true;
-        }
-
-        context.SaveChanges();
-        return entity;
-    }
+    public Record Patch(Record entity, string[] fieldsToUpdate) => _options.Patch(entity, fieldsToUpdate);
 
     public Task<Record> PatchQueued(Record entity, string[] fieldsToUpdate) =>
         _queueTask.RunQueuedAsync(() => Patch(entity, fieldsToUpdate));

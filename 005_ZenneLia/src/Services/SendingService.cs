@@ -40,18 +40,7 @@ public class SendingService : ISendingService
 
     public Task<Sending> UpdateQueued(Sending entity) => _queueTask.RunQueuedAsync(() => Update(entity));
 
-    public Sending Patch(Sending entity, string[] fieldsToUpdate)
-    {
-        using var context = new PSWDataContext(_options);
-        var entry = context.Sendings.Attach(entity);
-        foreach (var field in fieldsToUpdate)
-        {
-            entry.Property(field).IsModified = true;
-        }
-
-        context.SaveChanges();
-        return entity;
-    }
+    public Sending Patch(Sending entity, string[] fieldsToUpdate) => _options.Patch(entity, fieldsToUpdate);
 
     public Task<Sending> PatchQueued(Sending entity, string[] fieldsToUpdate) =>
         _queueTask.RunQueuedAsync(() => Patch(entity, fieldsToUpdate));
