@@ -54,10 +54,19 @@ public sealed class ServiceRun : IAsyncDisposable
     public static async Task<ServiceRun> StartAsync(Action<JsonNode>? settings = null)
     {
         var run = new ServiceRun(settings);
-        await run.StartServerAsync();
-        run._service = run.Start("dotnet", "ZenneLia.dll");
-        run.Identifier = (await run.WaitForAsync("connected")).GetProperty("identifier").GetString()!;
-        return run;
+        try
+        {
+            await run.StartServerAsync();
+            run._service = run.Start("dotnet", "ZenneLia.dll");
+            run.Identifier = (await run.WaitForAsync("connected")).GetProperty("identifier").GetString()!;
+            return run;
+        }
+        catch
+        {
+            // No test gets the run to dispose of: stop the server and the service here
+            await run.DisposeAsync();
+            throw;
+        }
     }
 
     private async Task StartServerAsync()
