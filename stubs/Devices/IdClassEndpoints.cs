@@ -121,7 +121,7 @@ public static partial class DeviceHost
                 users = users.Select(e => new
                 {
                     pis = Number(e.Pis), cpf = Number(e.Cpf), name = e.Name, rfid = Number(e.Rfid), bars = e.Barcode,
-                    code = Number(e.Registration), password = e.Password, admin = false,
+                    code = Number(e.Registration), password = e.Password, admin = clock.IdClassAdmins.Contains(e),
                     templates = templates ? e.Templates : null,
                     face = e.Faces.Count > 0,
                     image = faces ? e.Faces.FirstOrDefault() : null,
@@ -134,7 +134,7 @@ public static partial class DeviceHost
             foreach (var user in json!["users"]!.AsArray())
             {
                 var employee = new Employee();
-                Apply(employee, user!);
+                Apply(clock, employee, user!);
                 clock.Employees.Add(employee);
             }
             return Results.Json(new { });
@@ -148,7 +148,7 @@ public static partial class DeviceHost
                 if (employee == null) return Results.Json(new { error = "Usuario nao encontrado: " + user!["pis"], code = 1 }, statusCode: 400);
                 if ((bool?)user!["remove_templates"] == true) employee.Templates.Clear();
                 if ((bool?)user["remove_faces"] == true) employee.Faces.Clear();
-                Apply(employee, user);
+                Apply(clock, employee, user);
                 if (user["new_pis"] is { } newPis) employee.Pis = ((long)newPis).ToString();
             }
             return Results.Json(new { });
@@ -193,7 +193,7 @@ public static partial class DeviceHost
         clock.Employees.FirstOrDefault(e => e.Cpf == ((long)json!["cpf"]!).ToString());
 
     /// <summary>Writes the fields a user carries onto an employee; absent (null) fields stay as they are</summary>
-    private static void Apply(Employee employee, JsonNode user)
+    private static void Apply(Clock clock, Employee employee, JsonNode user)
     {
         if (user["pis"] is { } pis) employee.Pis = ((long)pis).ToString();
         if (user["cpf"] is { } cpf) employee.Cpf = ((long)cpf).ToString();
@@ -205,6 +205,7 @@ public static partial class DeviceHost
         foreach (var template in user["templates"]?.AsArray().Select(t => (string)t!) ?? [])
             if (!employee.Templates.Contains(template)) employee.Templates.Add(template);
         if (user["image"] is { } image) employee.Faces = new List<string> { (string)image! };
+        if ((bool?)user["admin"] == true) clock.IdClassAdmins.Add(employee); else if (user["admin"] != null) clock.IdClassAdmins.Remove(employee);
     }
 
     private static object? Split(DateTime? value) => value is { } v

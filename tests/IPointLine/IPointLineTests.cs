@@ -37,10 +37,17 @@ public class IPointLineTests(ServiceFixture fixture) : IClassFixture<ServiceFixt
     {
         var (clock, machine) = await Start(model);
         clock.SetNow(DateTime.Now.AddDays(-3));
+        // A request of the same clock queued first makes the update wait one 11-second turn
+        var status = fixture.ExecuteAsync(machine, CommandType.GET_MACHINE_STATUS);
+        await Task.Delay(500);
         var result = await fixture.ExecuteAsync(machine, CommandType.UPDATE_MACHINE_DATETIME);
+        Assert.True((await status).success);
         Assert.True(result.success);
-        Assert.True(Math.Abs((clock.Now - DateTime.Now).TotalMinutes) < 1);
-        Assert.Equal(clock.Now.Day, ServiceFixture.Data(result).GetProperty("day").GetInt32());
+        Assert.True(Math.Abs((clock.Now - DateTime.Now).TotalSeconds) < 3);
+        var data = ServiceFixture.Data(result);
+        var answered = new DateTime(data.GetProperty("year").GetInt32(), data.GetProperty("month").GetInt32(), data.GetProperty("day").GetInt32(),
+            data.GetProperty("hour").GetInt32(), data.GetProperty("minute").GetInt32(), data.GetProperty("second").GetInt32());
+        Assert.True(Math.Abs((answered - DateTime.Now).TotalSeconds) < 3);
     }
 
     [Theory, InlineData(MachineModel.I_POINT_LINE), InlineData(MachineModel.I_POINT_LINE_V2)]

@@ -2,6 +2,7 @@ using Devices;
 using PSWData.Entity.Models;
 using Tests.ZenneLia;
 using ZenneLia.Utils.Constants;
+using Configuration = ZenneLia.Utils.Configurations.Configuration;
 
 namespace Tests.IdClass;
 
@@ -114,7 +115,7 @@ public class IdClassTests(ServiceFixture fixture) : IClassFixture<ServiceFixture
         {
             employees = new object[]
             {
-                new { pis = 11111111111, cpf = 22222222222, name = "Ana Maria", templates = new[] { "T2" } },
+                new { pis = 11111111111, cpf = 22222222222, name = "Ana Maria", templates = new[] { "T2" }, admin = true },
                 new { pis = 33333333333, cpf = 44444444444, name = "Bruno", templates = new[] { "T3" }, image = "F3" },
             }
         });
@@ -124,6 +125,8 @@ public class IdClassTests(ServiceFixture fixture) : IClassFixture<ServiceFixture
         Assert.Equal(["11111111111", "55555555555"], clock.Employees.Select(e => e.Pis));
         Assert.Equal(["Ana Maria", "Bruno Lima"], clock.Employees.Select(e => e.Name));
         Assert.Equal(model == Facial ? ["F3"] : ["T3"], model == Facial ? clock.Employees[1].Faces : clock.Employees[1].Templates);
+        var employees = (await RunAsync(machine, CommandType.GET_MACHINE_EMPLOYEES)).GetProperty("employees");
+        Assert.Equal([true, false], employees.EnumerateArray().Select(e => e.GetProperty("admin").GetBoolean()));
     }
 
     [Theory, InlineData("ID_CLASS"), InlineData("ID_CLASS_671"), InlineData(Facial)]
@@ -184,5 +187,28 @@ public class IdClassTests(ServiceFixture fixture) : IClassFixture<ServiceFixture
         Assert.False(finished.success);
         Assert.Contains("Usuario ou senha invalidos", finished.reason);
         Assert.Empty(clock.IdClassSessions);
+    }
+
+    /// <summary>A clock that takes the connection and never answers fails the command within Worker.MachineApiTimeout milliseconds</summary>
+    [Theory, InlineData("ID_CLASS"), InlineData(Facial)]
+    public async Task SilentClockTimesOut(string model)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var timeout = Configuration.Config["Worker:MachineApiTimeout"];
+        Configuration.Config["Worker:MachineApiTimeout"] = "1500";
+        try
+        {
+            var machine = fixture.AddMachine(model, new Clock { Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port });
+            var started = DateTime.Now;
+            var finished = await fixture.ExecuteAsync(machine, CommandType.GET_MACHINE_DATETIME);
+            Assert.False(finished.success);
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            Configuration.Config["Worker:MachineApiTimeout"] = timeout;
+            listener.Stop();
+        }
     }
 }

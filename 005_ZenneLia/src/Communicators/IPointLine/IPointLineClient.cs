@@ -55,7 +55,13 @@ public class IPointLineClient
         _queue.Reset(GetConnectionIdentifier());
     }
 
-    public async Task<T> ExecuteRequestQueued<T>(HttpMethod method, string endpoint, object? payload = null)
+    public Task<T> ExecuteRequestQueued<T>(HttpMethod method, string endpoint, object? payload = null)
+    {
+        return ExecuteRequestQueued<T>(method, endpoint, () => payload);
+    }
+
+    /// <summary>Builds the payload when the request's turn comes (the clock's time, say), not when it is queued</summary>
+    public async Task<T> ExecuteRequestQueued<T>(HttpMethod method, string endpoint, Func<object?> payload)
     {
         var guid = Guid.NewGuid();
         var identifier = GetConnectionIdentifier();
@@ -68,7 +74,7 @@ public class IPointLineClient
 
         try
         {
-            return await ExecuteRequest<T>(method, endpoint, payload);
+            return await ExecuteRequest<T>(method, endpoint, payload());
         }
         finally
         {

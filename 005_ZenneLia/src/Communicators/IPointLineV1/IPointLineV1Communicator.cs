@@ -32,7 +32,7 @@ public class IPointLineV1Communicator : IIPointLineV1Communicator
 
     public Task<MachineDatetimeResponse> UpdateMachineDatetimeQueued()
     {
-        return _client.ExecuteRequestQueued<MachineDatetimeResponse>(HttpMethod.Put, "/ipointline/datetime", new MachineDatetimeResponse { DateTime = DateTime.Now });
+        return _client.ExecuteRequestQueued<MachineDatetimeResponse>(HttpMethod.Put, "/ipointline/datetime", () => new MachineDatetimeResponse { DateTime = DateTime.Now });
     }
 
     public Task<MachineDstResponse> GetMachineDstQueued()

@@ -32,7 +32,7 @@ namespace ZenneLia.Communicators.IPointLineV2
 
         public Task<MachineDatetimeResponse> UpdateMachineDatetimeQueued()
         {
-            return _client.ExecuteRequestQueued<MachineDatetimeResponse>(HttpMethod.Put, "/ipointline/datetime", new MachineDatetimeResponse { DateTime = DateTime.Now });
+            return _client.ExecuteRequestQueued<MachineDatetimeResponse>(HttpMethod.Put, "/ipointline/datetime", () => new MachineDatetimeResponse { DateTime = DateTime.Now });
         }
 
         public Task<MachineDstResponse> GetMachineDstQueued()

@@ -48,12 +48,12 @@ public class IdClassCommunicator : IIdClassCommunicator
 
             _httpClient = new HttpClient(handler: handler)
             {
-                Timeout = TimeSpan.FromSeconds(value: Configuration.Worker.MachineApiTimeout),
+                Timeout = TimeSpan.FromMilliseconds(value: Configuration.Worker.MachineApiTimeout),
             };
             
             _fastHttpClient = new HttpClient(handler: handler)
             {
-                Timeout = TimeSpan.FromSeconds(value: Configuration.Worker.MachineApiTimeout / 3),
+                Timeout = TimeSpan.FromMilliseconds(value: Configuration.Worker.MachineApiTimeout / 3),
             };
         }
         catch (Exception e)

@@ -40,11 +40,11 @@ public class IdClassFacialCommunicator : IIdClassFacialCommunicator {
 		};
 
 		_httpClient = new HttpClient(handler) {
-			Timeout = TimeSpan.FromSeconds(Configuration.Worker.MachineApiTimeout),
+			Timeout = TimeSpan.FromMilliseconds(Configuration.Worker.MachineApiTimeout),
 		};
 
 		_fastHttpClient = new HttpClient(handler) {
-			Timeout = TimeSpan.FromSeconds(Configuration.Worker.MachineApiTimeout / 3),
+			Timeout = TimeSpan.FromMilliseconds(Configuration.Worker.MachineApiTimeout / 3),
 		};
 	}
 

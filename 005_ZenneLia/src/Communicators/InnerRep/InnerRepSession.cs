@@ -6,7 +6,7 @@ namespace ZenneLia.Communicators.InnerRep
     public class InnerRepSession
     {
         /// <summary>
-        /// Static and shared by every caller, keyed by string; Dictionary gives no thread safety.
+        /// Static and shared by every caller, keyed by string.
         /// </summary>
         public static ConcurrentDictionary<string, InnerRepPlusSDK> LastValidSession = new ConcurrentDictionary<string, InnerRepPlusSDK>();
     }
