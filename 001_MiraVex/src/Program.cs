@@ -87,8 +87,13 @@ namespace MiraVex
                         throw new Exception("Nao foi possivel definir a porta de configuracao");
                     }
 
-                    // The legacy result of setting parameters is stored but never checked.
                     portResult = innerRep.DefineParametrosComunicacao(enderecoIp, senhaEquipamento);
+
+                    if (portResult != 0)
+                    {
+                        throw new Exception("Nao foi possivel definir os parametros de comunicacao");
+                    }
+
                     RunLegacyCommand(innerRep, commandName, commandData);
                 }
                 else if (mode.Equals("v4"))
@@ -193,7 +198,7 @@ namespace MiraVex
                         int status = innerRep.LerStatusColeta();
                         int count = 0;
                         // Polls every 10 ms for at most 1000 tries, roughly 10 seconds per record;
-                        // after that the last status is used as is, even if still below 2.
+                        // a status still below 2 after that ends the read with an error.
                         while (status < 2 && count < 1000)
                         {
                             Thread.Sleep(10);
@@ -223,6 +228,10 @@ namespace MiraVex
                         else if (status == 5)
                         {
                             throw new Exception("Nao foi possivel realizar a conexao com o REP");
+                        }
+                        else if (status < 2)
+                        {
+                            throw new Exception($"O REP nao respondeu o registro do NSR {startNsrLocal}");
                         }
                     }
                     else
@@ -546,8 +555,6 @@ namespace MiraVex
                     Thread.Sleep(300);
                 }
 
-                // A final result other than 0 is not raised as an error; the method still returns
-                // the list count.
                 if (returnResult == 0)
                 {
                     listCount = innerRep.LerQtdeListaBio();
@@ -559,6 +566,10 @@ namespace MiraVex
                         innerRep.LerResultadoBiometria();
                         Thread.Sleep(100);
                     }
+                }
+                else
+                {
+                    throw new Exception($"Falha ao enviar os templates biometricos ao equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
                 }
             }
 
@@ -622,6 +633,10 @@ namespace MiraVex
                         innerRep.LerResultadoBiometria();
                         Thread.Sleep(100);
                     }
+                }
+                else
+                {
+                    throw new Exception($"Falha ao excluir os templates biometricos do equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
                 }
             }
 
@@ -703,8 +718,13 @@ namespace MiraVex
 
         static string GetDateTime(InnerRepPlus_V5 innerRep)
         {
-            // The clock request's result is not checked; the read returns whatever the SDK holds.
-            innerRep.SolicitarRelogio();
+            var returnResult = innerRep.SolicitarRelogio();
+
+            if (returnResult != 0)
+            {
+                throw new Exception($"Falha ao recuperar data e hora do equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
+            }
+
             return innerRep.LerRelogio();
         }
 
@@ -785,6 +805,10 @@ namespace MiraVex
                         else if (status == 5)
                         {
                             throw new Exception("Nao foi possivel realizar a conexao com o REP");
+                        }
+                        else if (status < 2)
+                        {
+                            throw new Exception($"O REP nao respondeu o registro do NSR {startNsrLocal}");
                         }
                     }
                     else
@@ -1084,6 +1108,10 @@ namespace MiraVex
                         Thread.Sleep(100);
                     }
                 }
+                else
+                {
+                    throw new Exception($"Falha ao enviar os templates biometricos ao equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
+                }
             }
 
             return listCount.ToString();
@@ -1142,6 +1170,10 @@ namespace MiraVex
                         innerRep.LerResultadoBiometria();
                         Thread.Sleep(100);
                     }
+                }
+                else
+                {
+                    throw new Exception($"Falha ao excluir os templates biometricos do equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
                 }
             }
 
@@ -1217,7 +1249,13 @@ namespace MiraVex
 
         static string GetDateTime(InnerRepPlusSDK innerRep)
         {
-            innerRep.SolicitarRelogio();
+            var returnResult = innerRep.SolicitarRelogio();
+
+            if (returnResult != 0)
+            {
+                throw new Exception($"Falha ao recuperar data e hora do equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
+            }
+
             return innerRep.LerRelogio();
         }
 
@@ -1287,6 +1325,10 @@ namespace MiraVex
                         {
                             printFinished = true;
                         }
+                        else if (status < 2)
+                        {
+                            throw new Exception($"O REP não respondeu o registro do NSR {startNsrLocal}");
+                        }
                     }
                     else
                     {
@@ -1317,7 +1359,13 @@ namespace MiraVex
 
         static string GetDateTime(InnerRepSdk innerRep)
         {
-            innerRep.SolicitaRelogio();
+            var returnResult = innerRep.SolicitaRelogio();
+
+            if (returnResult != 0)
+            {
+                throw new Exception($"Falha ao recuperar data e hora do equipamento. Resultado: {GetCommunicationErrorMessage(returnResult)}");
+            }
+
             return innerRep.LeRelogio();
         }
 

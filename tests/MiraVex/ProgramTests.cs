@@ -175,6 +175,8 @@ public class ProgramTests
     [InlineData("Nao foi passado os dados para execucao do comando. Esperado lista: <pis>", "-ht", "127.0.0.1", "-pt", "{port}", "-ps", "admin", "-ci", Installer, "-mode", "v4", "-cn", "REMOVE_BIOMETRICS", "-cd", "")]
     [InlineData("Nao foi passado os dados para execucao do comando. Esperado: <nome>;<cnpj_cpf>;<cei>;<tipo_documento>;<local>", "-ht", "127.0.0.1", "-pt", "{port}", "-ps", "admin", "-ci", Installer, "-cn", "SEND_EMPLOYER", "-cd", "")]
     [InlineData("Falha ao recuperar ultimo NSR no equipamento. Resultado: Houve um erro", "-ht", "127.0.0.1", "-pt", "{port}", "-ps", "errada", "-ci", Installer, "-cn", "GET_LAST_NSR")]
+    [InlineData("Falha ao excluir os templates biometricos do equipamento. Resultado: Houve um erro", "-ht", "127.0.0.1", "-pt", "{port}", "-ps", "errada", "-ci", Installer, "-mode", "v4", "-cn", "REMOVE_BIOMETRICS", "-cd", "12056412545")]
+    [InlineData("Falha ao excluir os templates biometricos do equipamento. Resultado: Houve um erro", "-ht", "127.0.0.1", "-pt", "{port}", "-ps", "errada", "-ci", Installer, "-cn", "REMOVE_BIOMETRICS", "-cd", "11144477735")]
     [InlineData("Nao foi possivel definir a porta de configuracao", "-ht", "127.0.0.1", "-pt", "0", "-ps", "admin", "-mode", "legacy", "-cn", "GET_LAST_NSR")]
     public async Task ErrorPaths_PrintTheError(string error, params string[] args)
     {
