@@ -32,10 +32,17 @@ namespace PSWManager
             if (Configuration.Identifier is null || Configuration.Identifier != string.Empty)
             {
                 // Runs on a thread-pool thread and is not awaited, so the window can open before
-                // migration finishes.
+                // migration finishes; a failure is shown in a message.
                 Task.Run(async () =>
                 {
-                    await RunMigration();
+                    try
+                    {
+                        await RunMigration();
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBox.Show("Houve um erro ao atualizar o banco de dados: " + e.Message);
+                    }
                 });
             }
         }

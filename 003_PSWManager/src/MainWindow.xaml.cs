@@ -81,10 +81,10 @@ public partial class MainWindow : Window
             try
             {
                 // Each pass serves exactly one client. A fresh server instance is created, waits
-                // for one connection, reads one line and is then disposed. The loop then listens
-                // again. The "-manager" suffix separates this inbound pipe from the service's
-                // "-service" pipe used in SendCommandToServiceAsync.
-                var pipeServer = new NamedPipeServerStream("psw-pipe-$" + Configuration.Identifier +
+                // for one connection, reads one line and is then disposed, also when the client
+                // drops. The loop then listens again. The "-manager" suffix separates this inbound
+                // pipe from the service's "-service" pipe used in SendCommandToServiceAsync.
+                await using var pipeServer = new NamedPipeServerStream("psw-pipe-$" + Configuration.Identifier +
                                                            $"-manager", PipeDirection.InOut);
                 await pipeServer.WaitForConnectionAsync();
                 var reader = new StreamReader(pipeServer);
@@ -97,12 +97,12 @@ public partial class MainWindow : Window
                     // marshalled back through the dispatcher.
                     _dispatcher.Invoke(() => { UpdateMachineGrid(); });
                 }
-                // Disposing frees the pipe name so the next pass can create its server instance.
-                await pipeServer.DisposeAsync();
             }
             catch (Exception ex)
             {
-                // ignore
+                // The pass is dropped; the pause keeps a pipe that cannot be created from
+                // holding the UI thread in this loop.
+                await Task.Delay(1000);
             }
         }
     }
