@@ -99,9 +99,10 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
             {
                 _cancellationTokenSource.Cancel();
-                // Clearing the source makes Started false, so Start can be called again.
-                _cancellationTokenSource = null;
             }
+
+            // Clearing the source makes Started false, so Start can be called again.
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive()

@@ -106,10 +106,11 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
             {
                 _cancellationTokenSource.Cancel();
-                // Cleared so Started reads false and Start can run again; a source that was
-                // cancelled elsewhere is left in place and still counts as started.
-                _cancellationTokenSource = null;
             }
+
+            // Cleared so Started reads false and Start can run again, also when the source was
+            // cancelled elsewhere.
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive()

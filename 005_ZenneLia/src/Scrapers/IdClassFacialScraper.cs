@@ -106,9 +106,10 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
             {
                 _cancellationTokenSource.Cancel();
-                // Clearing the source lets Start be called again afterwards.
-                _cancellationTokenSource = null;
             }
+
+            // Clearing the source lets Start be called again afterwards.
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive()

@@ -115,14 +115,14 @@ namespace ZenneLia.Scrapers
             // Pending communicator work is dropped even when the scraper was never started.
             this._idClassCommunicator.ResetQueue();
 
-            // The source is cleared only when it was still active. A source already cancelled
-            // elsewhere stays set, so Started remains true.
+            // The source is cancelled when still active and cleared either way, so Started
+            // turns false also for a source cancelled elsewhere.
             if (this._cancellationTokenSource != null && !this._cancellationTokenSource.IsCancellationRequested)
             {
                 this._cancellationTokenSource.Cancel();
-
-                this._cancellationTokenSource = null;
             }
+
+            this._cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive() => this._recoveringActive;

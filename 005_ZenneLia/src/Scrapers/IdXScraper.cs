@@ -113,9 +113,9 @@ namespace ZenneLia.Scrapers
             if (this._cancellationTokenSource != null && !this._cancellationTokenSource.IsCancellationRequested)
             {
                 this._cancellationTokenSource.Cancel();
-
-                this._cancellationTokenSource = null;
             }
+
+            this._cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive() => this._recoveringActive;

@@ -83,11 +83,11 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
             {
                 _cancellationTokenSource.Cancel();
-                // The source is set to null so Started turns false and Start can create a new one.
-                // A source that was already cancelled elsewhere is left in place, and Start will
-                // then throw.
-                _cancellationTokenSource = null;
             }
+
+            // The source is set to null so Started turns false and Start can create a new one,
+            // also when it was already cancelled elsewhere.
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive() 

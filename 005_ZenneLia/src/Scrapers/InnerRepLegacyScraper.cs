@@ -109,8 +109,9 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && _cancellationTokenSource.IsCancellationRequested == false)
             {
                 _cancellationTokenSource.Cancel();
-                _cancellationTokenSource = null;
             }
+
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive()

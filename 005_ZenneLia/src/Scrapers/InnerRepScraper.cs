@@ -103,9 +103,10 @@ namespace ZenneLia.Scrapers
             if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
             {
                 _cancellationTokenSource.Cancel();
-                // Cleared only after cancelling, which makes Started false and allows a new Start.
-                _cancellationTokenSource = null;
             }
+
+            // Cleared, also when cancelled elsewhere, which makes Started false and allows a new Start.
+            _cancellationTokenSource = null;
         }
 
         public bool IsRecoveringActive()

@@ -17,8 +17,14 @@ public abstract class AbstractWorker : BackgroundService
     /// <returns>Objeto referente ao serviço requisitado</returns>
     protected T GetRequiredService<T>(IServiceScope scope, string key)
     {
-        // The first service resolved under a key is cached and reused for later calls, even when
-        // they pass a different scope.
+        // The first service resolved under a key is cached and reused for later calls with the
+        // same scope; another scope drops what the previous one resolved.
+        if (_injectedScope != scope)
+        {
+            injectedObjects.Clear();
+            _injectedScope = scope;
+        }
+
         if (injectedObjects.ContainsKey(key))
         {
             // Converted through dynamic, so a cached object of another type fails only at run time
@@ -42,4 +48,9 @@ public abstract class AbstractWorker : BackgroundService
     /// Dicionário contendo os serviços comuns injetados pelo container do .NET
     /// </summary>
     protected Dictionary<string, object?> injectedObjects = new();
+
+    /// <summary>
+    /// Escopo em que os serviços de injectedObjects foram recuperados
+    /// </summary>
+    private IServiceScope? _injectedScope;
 }

@@ -49,6 +49,15 @@ public class HostTests
     }
 
     [Fact]
+    public async Task InDevelopmentFromAnotherFolderWritesTheNewIdentifierBesideItself()
+    {
+        await using var run = await ServiceRun.StartAsync(development: true);
+
+        var written = JsonNode.Parse(File.ReadAllText(Path.Combine(run.Folder, run.SettingsFile)))!["Identifier"]!.GetValue<string>();
+        Assert.Equal(run.Identifier, written);
+    }
+
+    [Fact]
     public async Task CheckPingIsAnsweredWithCheckPong()
     {
         await using var run = await ServiceRun.StartAsync();

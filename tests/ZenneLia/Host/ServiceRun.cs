@@ -23,6 +23,7 @@ public sealed class ServiceRun : IAsyncDisposable
     private static readonly string[] LeftOut = ["appsettings.json", "appsettings.Development.json", "logs", "zennelia.db", "zennelia.db-wal", "zennelia.db-shm", "service-status.txt"];
     private readonly List<JsonElement> _events = new();
     private Process? _server, _service;
+    private readonly bool _development;
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("zennelia-").FullName;
     public int Port { get; } = FreePort();
@@ -30,9 +31,13 @@ public sealed class ServiceRun : IAsyncDisposable
 
     public static string RepoRoot([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "../../.."));
 
-    /// <summary>The service's folder: its own files and settings, everything else linked to the test output</summary>
-    public ServiceRun(Action<JsonNode>? settings = null)
+    /// <summary>
+    /// The service's folder: its own files and settings, everything else linked to the test output.
+    /// In development its settings are appsettings.Development.json and it runs from the folder's cwd.
+    /// </summary>
+    public ServiceRun(Action<JsonNode>? settings = null, bool development = false)
     {
+        _development = development;
         foreach (var entry in Directory.EnumerateFileSystemEntries(AppContext.BaseDirectory))
         {
             var name = Path.GetFileName(entry);
@@ -48,16 +53,18 @@ public sealed class ServiceRun : IAsyncDisposable
         json["Worker"]!["MachineSenderInterval"] = 500;
         json["Worker"]!["QueueTaskOrchestratorInterval"] = 1;
         settings?.Invoke(json);
-        File.WriteAllText(Path.Combine(Folder, "appsettings.json"), json.ToJsonString());
+        File.WriteAllText(Path.Combine(Folder, SettingsFile), json.ToJsonString());
     }
 
-    public static async Task<ServiceRun> StartAsync(Action<JsonNode>? settings = null)
+    public string SettingsFile => _development ? "appsettings.Development.json" : "appsettings.json";
+
+    public static async Task<ServiceRun> StartAsync(Action<JsonNode>? settings = null, bool development = false)
     {
-        var run = new ServiceRun(settings);
+        var run = new ServiceRun(settings, development);
         try
         {
             await run.StartServerAsync();
-            run._service = run.Start("dotnet", "ZenneLia.dll");
+            run._service = run.Start("dotnet", Path.Combine(run.Folder, "ZenneLia.dll"));
             run.Identifier = (await run.WaitForAsync("connected")).GetProperty("identifier").GetString()!;
             return run;
         }
@@ -89,6 +96,11 @@ public sealed class ServiceRun : IAsyncDisposable
     {
         var info = new ProcessStartInfo(file, args) { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment.Remove("DOTNET_ENVIRONMENT");
+        if (_development)
+        {
+            info.WorkingDirectory = Directory.CreateDirectory(Path.Combine(Folder, "cwd")).FullName;
+            info.Environment["DOTNET_ENVIRONMENT"] = "Development";
+        }
         info.Environment["SC_SERVICES"] = Path.Combine(Folder, "sc-services.txt");
         info.Environment["PATH"] = Path.Combine(RepoRoot(), "stubs/sc") + ":" + info.Environment["PATH"];
         var process = Process.Start(info)!;

@@ -33,8 +33,7 @@ public class IdClassQueue : IIdClassQueue
     private readonly int _disasterLimit = 1500;
     private Dictionary<string, List<IdClassQueueItem>> _queue = new Dictionary<string, List<IdClassQueueItem>>();
     /// <summary>
-    /// This counts false returns per guid. Nothing in this class removes entries, including Dispose
-    /// and Reset.
+    /// This counts false returns per guid. Dispose removes the guid's entry.
     /// </summary>
     private Dictionary<Guid, int> _disasterControl = new Dictionary<Guid, int>();
 
@@ -53,15 +52,18 @@ public class IdClassQueue : IIdClassQueue
     /// </summary>
     public void Queue(string identifier, Guid guid, int expiration = 35000)
     {
-        Console.WriteLine("IdClassQueue: Add " + identifier + " - " + guid.ToString());
-        var q = _queue.GetValueSafely(identifier);
-        if (q == null)
+        lock (_queue)
         {
-            q = new List<IdClassQueueItem>();
-            _queue.Add(identifier, q);
-        }
+            Console.WriteLine("IdClassQueue: Add " + identifier + " - " + guid.ToString());
+            var q = _queue.GetValueSafely(identifier);
+            if (q == null)
+            {
+                q = new List<IdClassQueueItem>();
+                _queue.Add(identifier, q);
+            }
 
-        q.Add(new IdClassQueueItem { Id = guid, ExpiresAt = DateTime.Now.AddMilliseconds(expiration) });
+            q.Add(new IdClassQueueItem { Id = guid, ExpiresAt = DateTime.Now.AddMilliseconds(expiration) });
+        }
     }
 
     /// <summary>
@@ -71,75 +73,78 @@ public class IdClassQueue : IIdClassQueue
     /// </summary>
     public bool CanRun(string identifier, Guid guid)
     {
-        var i = _disasterControl.GetValueSafely(guid);
-        Console.WriteLine("IdClassQueue: CanRun(" + i.ToString() +") "+identifier + " - " + guid.ToString());
-
-        var queues = _queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>();
-        // An empty or missing list means the entry is gone, for example after Reset. The caller
-        // must stop waiting.
-        if (queues.Count == 0)
+        lock (_queue)
         {
-            _logger.LogWarning(
-                "[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)",
-                identifier);
-            Dispose(identifier, guid);
-            throw new
-                CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IDClassFacialQueue task {guid.ToString()} not found");
-        }
+            var i = _disasterControl.GetValueSafely(guid);
+            Console.WriteLine("IdClassQueue: CanRun(" + i.ToString() +") "+identifier + " - " + guid.ToString());
 
-
-        var q = queues.FirstOrDefault();
-        if (q != null)
-        {
-            // The head check comes first, so the head still runs even when it is past ExpiresAt.
-            if (q.Id == guid)
-            {
-                Console.WriteLine("IdClassQueue: Dispatched " + identifier + " - " + guid.ToString());
-                return true;
-            }
-            // A waiting command past its own ExpiresAt is removed and fails, instead of waiting
-            // longer.
-            if (queues.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0).FirstOrDefault() != null)
+            var queues = _queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>();
+            // An empty or missing list means the entry is gone, for example after Reset. The caller
+            // must stop waiting.
+            if (queues.Count == 0)
             {
                 _logger.LogWarning(
-                    "[IdClassQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
+                    "[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)",
+                    identifier);
                 Dispose(identifier, guid);
                 throw new
-                    CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} expired");
+                    CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IDClassFacialQueue task {guid.ToString()} not found");
             }
-            if (queues.Where(x => x.Id == guid).ToList().Count == 0)
+
+
+            var q = queues.FirstOrDefault();
+            if (q != null)
+            {
+                // The head check comes first, so the head still runs even when it is past ExpiresAt.
+                if (q.Id == guid)
+                {
+                    Console.WriteLine("IdClassQueue: Dispatched " + identifier + " - " + guid.ToString());
+                    return true;
+                }
+                // A waiting command past its own ExpiresAt is removed and fails, instead of waiting
+                // longer.
+                if (queues.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0).FirstOrDefault() != null)
+                {
+                    _logger.LogWarning(
+                        "[IdClassQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
+                    Dispose(identifier, guid);
+                    throw new
+                        CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} expired");
+                }
+                if (queues.Where(x => x.Id == guid).ToList().Count == 0)
+                {
+                    _logger.LogWarning(
+                        "[IdClassQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
+                    Dispose(identifier, guid);
+                    throw new
+                        CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} not found");
+                }
+
+                // A stuck head that has expired is evicted so the next item can move up. This call
+                // still returns false, or throws below, and the next poll may dispatch.
+                if (q.ExpiresAt.CompareTo(DateTime.Now) < 0)
+                {
+                    _logger.LogWarning("[IdClassQueue] Forçando a remoção de item {task} preso na fila {queue}",
+                        q.Id, identifier);
+                    Dispose(identifier, q.Id);
+                }
+            }
+
+            // The poll limit is checked only when guid is not at the head.
+            if (i >= _disasterLimit)
             {
                 _logger.LogWarning(
-                    "[IdClassQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
+                    "[IdClassQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
                 Dispose(identifier, guid);
                 throw new
-                    CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} not found");
+                    CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} timeout");
             }
 
-            // A stuck head that has expired is evicted so the next item can move up. This call
-            // still returns false, or throws below, and the next poll may dispatch.
-            if (q.ExpiresAt.CompareTo(DateTime.Now) < 0)
-            {
-                _logger.LogWarning("[IdClassQueue] Forçando a remoção de item {task} preso na fila {queue}",
-                    q.Id, identifier);
-                Dispose(identifier, q.Id);
-            }
+            // Only a false result increments the counter, so the count reaches _disasterLimit after
+            // 1500 waits.
+            _disasterControl.AddOrUpdate(guid, i + 1);
+            return false;
         }
-
-        // The poll limit is checked only when guid is not at the head.
-        if (i >= _disasterLimit)
-        {
-            _logger.LogWarning(
-                "[IdClassQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
-            Dispose(identifier, guid);
-            throw new
-                CommunicatorTimeoutException($"[GATEWAY_ISSUE]: IdClassQueue task {guid.ToString()} timeout");
-        }
-
-        // Only a false result increments the counter, so the count reaches _disasterLimit after
-        // 1500 waits.
-        _disasterControl.AddOrUpdate(guid, i + 1);
-        return false;
     }
 
     /// <summary>
@@ -147,22 +152,26 @@ public class IdClassQueue : IIdClassQueue
     /// </summary>
     public void Dispose(string identifier, Guid guid)
     {
-        Console.WriteLine("IdClassQueue: Dispose " + identifier + " - " + guid.ToString() );
-        var q = _queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>();
-        var item = q.Where(x => (x.Id == guid)).FirstOrDefault();
-        if (item != null)
+        lock (_queue)
         {
-            if (!q.Remove(item))
+            Console.WriteLine("IdClassQueue: Dispose " + identifier + " - " + guid.ToString() );
+            _disasterControl.Remove(guid);
+            var q = _queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>();
+            var item = q.Where(x => (x.Id == guid)).FirstOrDefault();
+            if (item != null)
             {
-                _logger.LogError("[IdClassQueue] Não foi possível remover item {guid} da fila {identifier}",
-                    guid, identifier);
-                return;
+                if (!q.Remove(item))
+                {
+                    _logger.LogError("[IdClassQueue] Não foi possível remover item {guid} da fila {identifier}",
+                        guid, identifier);
+                    return;
+                }
             }
-        }
-        else
-        {
-            _logger.LogWarning("[IdClassQueue] Item {guid} não encontrado na fila {identifier}",
-                guid, identifier);
+            else
+            {
+                _logger.LogWarning("[IdClassQueue] Item {guid} não encontrado na fila {identifier}",
+                    guid, identifier);
+            }
         }
     }
 
@@ -173,17 +182,23 @@ public class IdClassQueue : IIdClassQueue
     /// </summary>
     public void Reset(string identifier)
     {
-        Console.WriteLine("IdClassQueue: Reset " + identifier );
-        try
+        lock (_queue)
         {
-            _queue.Remove(identifier);
+            Console.WriteLine("IdClassQueue: Reset " + identifier );
+            try
+            {
+                _queue.Remove(identifier);
+            }
+            catch { }
         }
-        catch { }
     }
 
     public int Count(string identifier)
     {
-        return (_queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>()).Count;
+        lock (_queue)
+        {
+            return (_queue.GetValueSafely(identifier) ?? new List<IdClassQueueItem>()).Count;
+        }
     }
     
     /// <summary>

@@ -23,7 +23,7 @@ public class IdClassFacialQueue : IIdClassFacialQueue {
 	private Dictionary<string, List<IdClassFacialQueueItem>> _queue = new();
 	private CancellationTokenSource _cancellationSendAllTokenSource;
 	/// <summary>
-	/// Counts CanRun calls per guid that returned false; entries are never removed here.
+	/// Counts CanRun calls per guid that returned false; Dispose removes the guid's entry.
 	/// </summary>
 	private Dictionary<Guid, int> _disasterControl = new();
 	private readonly int _disasterLimit = 1500;
@@ -44,19 +44,21 @@ public class IdClassFacialQueue : IIdClassFacialQueue {
 	/// to reach the head.
 	/// </summary>
 	public void Queue(string identifier, Guid guid, int expiration = 35000) {
-		Console.WriteLine("IDClassFacialQueue: Add " + identifier + " - " + guid.ToString());
-		// First use of an identifier creates its list, so the queue never needs registering
-		// beforehand.
-		List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier);
-		if (queue == null) {
-			queue = new();
-			_queue.Add(identifier, queue);
-		}
+		lock (_queue) {
+			Console.WriteLine("IDClassFacialQueue: Add " + identifier + " - " + guid.ToString());
+			// First use of an identifier creates its list, so the queue never needs registering
+			// beforehand.
+			List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier);
+			if (queue == null) {
+				queue = new();
+				_queue.Add(identifier, queue);
+			}
 
-		queue.Add(new IdClassFacialQueueItem {
-			Id = guid,
-			ExpiresAt = DateTime.Now.AddMilliseconds(expiration),
-		});
+			queue.Add(new IdClassFacialQueueItem {
+				Id = guid,
+				ExpiresAt = DateTime.Now.AddMilliseconds(expiration),
+			});
+		}
 	}
 
 	/// <summary>
@@ -64,50 +66,52 @@ public class IdClassFacialQueue : IIdClassFacialQueue {
 	/// after removing the guid, or return false and add one to its poll count.
 	/// </summary>
 	public bool CanRun(string identifier, Guid guid) {
-		int disasterCount = _disasterControl.GetValueSafely(guid);
-		Console.WriteLine("IDClassFacialQueue: CanRun(" + disasterCount + ") " + identifier + " - " + guid.ToString());
+		lock (_queue) {
+			int disasterCount = _disasterControl.GetValueSafely(guid);
+			Console.WriteLine("IDClassFacialQueue: CanRun(" + disasterCount + ") " + identifier + " - " + guid.ToString());
 
-		List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier) ?? new();
-		// An empty list means Reset ran or the guid was already disposed, so the caller is dropped
-		// instead of waiting forever.
-		if (queue.Count == 0) {
-			_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)", identifier);
-			this.Dispose(identifier, guid);
-			throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");                                                 
-		}
-
-		IdClassFacialQueueItem? first = queue.FirstOrDefault();
-		if (first != null) {
-			if (first.Id == guid) {
-				Console.WriteLine("IDClassFacialQueue: Dispatched " + identifier + " - " + guid.ToString());
-				return true;
-
-			} else if (queue.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0).FirstOrDefault() != null) {
-				_logger.LogWarning("[IDClassFacialQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
+			List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier) ?? new();
+			// An empty list means Reset ran or the guid was already disposed, so the caller is dropped
+			// instead of waiting forever.
+			if (queue.Count == 0) {
+				_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)", identifier);
 				this.Dispose(identifier, guid);
-				throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " expired");
-
-			} else if (queue.Where(x => x.Id == guid).ToList().Count == 0) {
-				_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
-				this.Dispose(identifier, guid);
-				throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");
-				
-			} else if (first.ExpiresAt.CompareTo(DateTime.Now) < 0) {
-				_logger.LogWarning("[IDClassFacialQueue] Forçando a remoção de item {task} preso na fila {queue}", first.Id, identifier);
-				this.Dispose(identifier, first.Id);
-
+				throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");                                                 
 			}
-		}
-		// With a 150 ms interval, 1500 polls come to about 225 seconds of waiting before the guid
-		// is dropped.
-		if (disasterCount >= _disasterLimit) {
-			_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
-			this.Dispose(identifier, guid);
-			throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " timeout");
-		}
 
-		_disasterControl.AddOrUpdate(guid, disasterCount + 1);
-		return false;
+			IdClassFacialQueueItem? first = queue.FirstOrDefault();
+			if (first != null) {
+				if (first.Id == guid) {
+					Console.WriteLine("IDClassFacialQueue: Dispatched " + identifier + " - " + guid.ToString());
+					return true;
+
+				} else if (queue.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0).FirstOrDefault() != null) {
+					_logger.LogWarning("[IDClassFacialQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
+					this.Dispose(identifier, guid);
+					throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " expired");
+
+				} else if (queue.Where(x => x.Id == guid).ToList().Count == 0) {
+					_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
+					this.Dispose(identifier, guid);
+					throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");
+				
+				} else if (first.ExpiresAt.CompareTo(DateTime.Now) < 0) {
+					_logger.LogWarning("[IDClassFacialQueue] Forçando a remoção de item {task} preso na fila {queue}", first.Id, identifier);
+					this.Dispose(identifier, first.Id);
+
+				}
+			}
+			// With a 150 ms interval, 1500 polls come to about 225 seconds of waiting before the guid
+			// is dropped.
+			if (disasterCount >= _disasterLimit) {
+				_logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
+				this.Dispose(identifier, guid);
+				throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " timeout");
+			}
+
+			_disasterControl.AddOrUpdate(guid, disasterCount + 1);
+			return false;
+		}
 	}
 
 	/// <summary>
@@ -115,17 +119,20 @@ public class IdClassFacialQueue : IIdClassFacialQueue {
 	/// disposing twice is harmless.
 	/// </summary>
 	public void Dispose(string identifier, Guid guid) {
-		Console.WriteLine("IDClassFacialQueue: Dispose " + identifier + " - " + guid.ToString());
-		List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier) ?? new();
-		IdClassFacialQueueItem? toDispose = queue.Where(x => x.Id == guid).FirstOrDefault();
-		if (toDispose != null) {
-			if (!queue.Remove(toDispose)) {
-				_logger.LogError("[IDClassFacialQueue] Não foi possível remover item {guid} da fila {identifier}", guid, identifier);
-				return;
-			}
+		lock (_queue) {
+			Console.WriteLine("IDClassFacialQueue: Dispose " + identifier + " - " + guid.ToString());
+			_disasterControl.Remove(guid);
+			List<IdClassFacialQueueItem>? queue = _queue.GetValueSafely(identifier) ?? new();
+			IdClassFacialQueueItem? toDispose = queue.Where(x => x.Id == guid).FirstOrDefault();
+			if (toDispose != null) {
+				if (!queue.Remove(toDispose)) {
+					_logger.LogError("[IDClassFacialQueue] Não foi possível remover item {guid} da fila {identifier}", guid, identifier);
+					return;
+				}
 			
-		} else {
-			_logger.LogWarning("[IDClassFacialQueue] Item {guid} não encontrado na fila {identifier}", guid, identifier);
+			} else {
+				_logger.LogWarning("[IDClassFacialQueue] Item {guid} não encontrado na fila {identifier}", guid, identifier);
+			}
 		}
 	}
 
@@ -134,15 +141,19 @@ public class IdClassFacialQueue : IIdClassFacialQueue {
 	/// throw.
 	/// </summary>
 	public void Reset(string identifier) {
-		Console.WriteLine("IDClassFacialQueue: Reset " + identifier);
-		try {
-			_queue.Remove(identifier);
-		} catch {}
+		lock (_queue) {
+			Console.WriteLine("IDClassFacialQueue: Reset " + identifier);
+			try {
+				_queue.Remove(identifier);
+			} catch {}
+		}
 	}
 
 	public int Count(string identifier) {
-		List<IdClassFacialQueueItem> queue = _queue.GetValueSafely(identifier) ?? new();
-		return queue.Count;
+		lock (_queue) {
+			List<IdClassFacialQueueItem> queue = _queue.GetValueSafely(identifier) ?? new();
+			return queue.Count;
+		}
 	}
 
 	/// <summary>

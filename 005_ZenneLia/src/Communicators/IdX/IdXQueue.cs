@@ -65,22 +65,25 @@ namespace ZenneLia.Communicators.IdX
         /// <param name="guid">Identificador único da task de enfileiramento</param>
         public void Queue(string identifier, Guid guid, int expiration = 30000)
         {
-            // Each call appends, so queuing the same guid twice leaves two entries and it must be
-            // disposed twice.
-            Console.WriteLine("IdXQueue: Add " + identifier + " - " + guid);
-            /// Verificando se o comunicador está em nosso cache
-            List<IdXQueueItem> __queueList = _queue.GetValueSafely(identifier);
-
-            /// Caso não esteja dentro do cabe
-            if (__queueList == null)
+            lock (_queue)
             {
-                // A list is created once per identifier and kept until Reset removes it.
-                __queueList = new List<IdXQueueItem>();
-                _queue.Add(identifier, __queueList);
-            }
+                // Each call appends, so queuing the same guid twice leaves two entries and it must be
+                // disposed twice.
+                Console.WriteLine("IdXQueue: Add " + identifier + " - " + guid);
+                /// Verificando se o comunicador está em nosso cache
+                List<IdXQueueItem> __queueList = _queue.GetValueSafely(identifier);
 
-            /// Adicionando na lista
-            __queueList.Add(new IdXQueueItem { Id = guid, ExpiresAt = DateTime.Now.AddMilliseconds(expiration) });
+                /// Caso não esteja dentro do cabe
+                if (__queueList == null)
+                {
+                    // A list is created once per identifier and kept until Reset removes it.
+                    __queueList = new List<IdXQueueItem>();
+                    _queue.Add(identifier, __queueList);
+                }
+
+                /// Adicionando na lista
+                __queueList.Add(new IdXQueueItem { Id = guid, ExpiresAt = DateTime.Now.AddMilliseconds(expiration) });
+            }
         }
 
         /// <summary>
@@ -93,82 +96,85 @@ namespace ZenneLia.Communicators.IdX
         /// <returns></returns>
         public bool CanRun(string identifier, Guid guid)
         {
-            /// Pegando em nosso disastercontrol o guid e retornando 0 caso não encontre
-            int disasterCount = _disasterControl.GetValueSafely(guid);
-
-            // Returns true only when guid is at the head; otherwise it either throws or counts one
-            // more failed poll and returns false.
-            Console.WriteLine("IdXQueue: CanRun(" + disasterCount + ") " + identifier + " - " + guid);
-            /// A lista da fila
-            List<IdXQueueItem> _queueList = _queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>();
-
-            /// Controle de segurança, softlock
-            if (_queueList.Count == 0)
+            lock (_queue)
             {
-                // The list is empty when Reset dropped it or every item was disposed, so waiting
-                // would never end.
-                _logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)", identifier);
-                Dispose(identifier, guid);
-                throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");
-            }
+                /// Pegando em nosso disastercontrol o guid e retornando 0 caso não encontre
+                int disasterCount = _disasterControl.GetValueSafely(guid);
 
-            /// Pegando o rabo da fila
-            var tail = _queueList.FirstOrDefault();
+                // Returns true only when guid is at the head; otherwise it either throws or counts one
+                // more failed poll and returns false.
+                Console.WriteLine("IdXQueue: CanRun(" + disasterCount + ") " + identifier + " - " + guid);
+                /// A lista da fila
+                List<IdXQueueItem> _queueList = _queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>();
 
-            if (tail != null)
-            {
-                /// Se for igual deixe a thread rodar
-                if (tail.Id == guid)
+                /// Controle de segurança, softlock
+                if (_queueList.Count == 0)
                 {
-                    Console.WriteLine("IdXQueue: Dispatched " + identifier + " - " + guid);
-                    return true;
+                    // The list is empty when Reset dropped it or every item was disposed, so waiting
+                    // would never end.
+                    _logger.LogWarning("[IDClassFacialQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava (Provavelmente após reset)", identifier);
+                    Dispose(identifier, guid);
+                    throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IDClassFacialQueue task " + guid.ToString() + " not found");
                 }
-                else
+
+                /// Pegando o rabo da fila
+                var tail = _queueList.FirstOrDefault();
+
+                if (tail != null)
                 {
-                    // The waiter's own expiry is checked before the head's, so an expired waiter
-                    // throws even if the head is also stuck.
-                    var isExpired = _queueList.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0)
-                                              .FirstOrDefault();
-
-                    if (isExpired != null)
+                    /// Se for igual deixe a thread rodar
+                    if (tail.Id == guid)
                     {
-                        _logger.LogWarning("[IdXQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
-                        Dispose(identifier, guid);
-                        throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " expired");
+                        Console.WriteLine("IdXQueue: Dispatched " + identifier + " - " + guid);
+                        return true;
                     }
-
-                    // The guid is absent when another caller already disposed it or Reset replaced
-                    // the list.
-                    if (_queueList.Where(x => x.Id == guid).ToList().Count == 0)
+                    else
                     {
-                        _logger.LogWarning("[IdXQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
-                        Dispose(identifier, guid);
-                        throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " not found");
-                    }
+                        // The waiter's own expiry is checked before the head's, so an expired waiter
+                        // throws even if the head is also stuck.
+                        var isExpired = _queueList.Where(x => x.Id == guid && x.ExpiresAt.CompareTo(DateTime.Now) < 0)
+                                                  .FirstOrDefault();
 
-                    /// Forçando um processamento. Isso pode ocorrer quando uma task morrer na fila e precisarmos forçar o processamento da mesma para que ela avance
-                    if (tail.ExpiresAt.CompareTo(DateTime.Now) < 0)
-                    {
-                        // Removing an expired head only frees the slot; this call still returns
-                        // false and the next waiter gets the turn on a later poll.
-                        _logger.LogWarning("[IdXQueue] Forçando a remoção de item {task} preso na fila {queue}", tail.Id, identifier);
-                        Dispose(identifier, tail.Id);
+                        if (isExpired != null)
+                        {
+                            _logger.LogWarning("[IdXQueue] Uma task da fila {identifier} foi removida após atingir o limite", identifier);
+                            Dispose(identifier, guid);
+                            throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " expired");
+                        }
+
+                        // The guid is absent when another caller already disposed it or Reset replaced
+                        // the list.
+                        if (_queueList.Where(x => x.Id == guid).ToList().Count == 0)
+                        {
+                            _logger.LogWarning("[IdXQueue] Uma task foi removida da fila {identifier}, pois a mesma não se encontrava", identifier);
+                            Dispose(identifier, guid);
+                            throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " not found");
+                        }
+
+                        /// Forçando um processamento. Isso pode ocorrer quando uma task morrer na fila e precisarmos forçar o processamento da mesma para que ela avance
+                        if (tail.ExpiresAt.CompareTo(DateTime.Now) < 0)
+                        {
+                            // Removing an expired head only frees the slot; this call still returns
+                            // false and the next waiter gets the turn on a later poll.
+                            _logger.LogWarning("[IdXQueue] Forçando a remoção de item {task} preso na fila {queue}", tail.Id, identifier);
+                            Dispose(identifier, tail.Id);
+                        }
                     }
                 }
+
+                /// Se exeder o limite que definimos naõ e permitido
+                if (disasterCount >= _disasterLimit)
+                {
+                    _logger.LogWarning("[IdXQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
+                    Dispose(identifier, guid);
+                    throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " timeout");
+                }
+
+                /// Update no disaster count
+                _disasterControl.AddOrUpdate(guid, disasterCount + 1);
+
+                return false;
             }
-
-            /// Se exeder o limite que definimos naõ e permitido
-            if (disasterCount >= _disasterLimit)
-            {
-                _logger.LogWarning("[IdXQueue] Uma task foi removida da fila {identifier}, pois a mesma atingiu o limite de desastre ", identifier);
-                Dispose(identifier, guid);
-                throw new CommunicatorTimeoutException("[GATEWAY_ISSUE]: IdXQueue task " + guid.ToString() + " timeout");
-            }
-
-            /// Update no disaster count
-            _disasterControl.AddOrUpdate(guid, disasterCount + 1);
-
-            return false;
         }
 
         /// <summary>
@@ -178,33 +184,37 @@ namespace ZenneLia.Communicators.IdX
         /// <param name="guid">Identificador único da task de enfileiramento</param>
         public void Dispose(string identifier, Guid guid)
         {
-            // Must be called once the request finishes, otherwise the next guid waits until this
-            // item expires.
-            Console.WriteLine("IdXQueue: Dispose " + identifier + " - " + guid);
-
-            /// A lista da fila
-            List<IdXQueueItem> _queueList = _queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>(); ;
-
-            /// Algumas tasks podem ter sido removidas ao chamar o método reset, se removermos a task por aqui não irá existir e cairemos na exception.
-            /// Isso pode não ser um erro e por isso um warning foi usado.
-
-            /// Pegando a task que queremos remover
-            IdXQueueItem? toBeRemovedTask = _queueList.Where(x => x.Id == guid)
-                                                      .FirstOrDefault();
-
-            // A missing item is only logged, since Reset or a forced removal may already have
-            // taken it out.
-            if (toBeRemovedTask != null)
+            lock (_queue)
             {
-                /// Removendo da fila
-                if (!_queueList.Remove(toBeRemovedTask))
+                // Must be called once the request finishes, otherwise the next guid waits until this
+                // item expires.
+                Console.WriteLine("IdXQueue: Dispose " + identifier + " - " + guid);
+                _disasterControl.Remove(guid);
+
+                /// A lista da fila
+                List<IdXQueueItem> _queueList = _queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>(); ;
+
+                /// Algumas tasks podem ter sido removidas ao chamar o método reset, se removermos a task por aqui não irá existir e cairemos na exception.
+                /// Isso pode não ser um erro e por isso um warning foi usado.
+
+                /// Pegando a task que queremos remover
+                IdXQueueItem? toBeRemovedTask = _queueList.Where(x => x.Id == guid)
+                                                          .FirstOrDefault();
+
+                // A missing item is only logged, since Reset or a forced removal may already have
+                // taken it out.
+                if (toBeRemovedTask != null)
                 {
-                    _logger.LogError("[IdXQueue] Não foi possível remover item {guid} da fila {identifier}", guid, identifier);
+                    /// Removendo da fila
+                    if (!_queueList.Remove(toBeRemovedTask))
+                    {
+                        _logger.LogError("[IdXQueue] Não foi possível remover item {guid} da fila {identifier}", guid, identifier);
+                    }
                 }
-            }
-            else
-            {
-                _logger.LogWarning("[IdXQueue] Item {guid} não encontrado na fila {identifier}", guid, identifier);
+                else
+                {
+                    _logger.LogWarning("[IdXQueue] Item {guid} não encontrado na fila {identifier}", guid, identifier);
+                }
             }
         }
 
@@ -214,18 +224,21 @@ namespace ZenneLia.Communicators.IdX
         /// <param name="identifier">Identifier do equipamento</param>
         public void Reset(string identifier)
         {
-            // Waiters still polling for this identifier will find an empty list and get a timeout
-            // exception from CanRun.
-            Console.WriteLine("IdxQueue: Reset " + identifier);
-            try
+            lock (_queue)
             {
-                // Dictionary.Remove returns false for a missing key rather than throwing, so an
-                // unknown identifier is a no-op.
-                _queue.Remove(identifier);
-            }
-            catch
-            {
+                // Waiters still polling for this identifier will find an empty list and get a timeout
+                // exception from CanRun.
+                Console.WriteLine("IdxQueue: Reset " + identifier);
+                try
+                {
+                    // Dictionary.Remove returns false for a missing key rather than throwing, so an
+                    // unknown identifier is a no-op.
+                    _queue.Remove(identifier);
+                }
+                catch
+                {
 
+                }
             }
         }
 
@@ -236,8 +249,11 @@ namespace ZenneLia.Communicators.IdX
         /// <returns>total de tasks na fila</returns>
         public int Count(string identifier)
         {
-            // An identifier never queued, or reset, counts as 0.
-            return (_queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>()).Count;
+            lock (_queue)
+            {
+                // An identifier never queued, or reset, counts as 0.
+                return (_queue.GetValueSafely(identifier) ?? new List<IdXQueueItem>()).Count;
+            }
         }
 
         /// <summary>

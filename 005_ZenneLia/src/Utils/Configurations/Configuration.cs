@@ -86,11 +86,11 @@ public class Configuration
     
     public static string GetLogFilePath()
     {
-        // Takes the "path" argument of the first Serilog sink named "File"; throws when that
-        // argument is absent.
+        // Takes the "path" argument of the first Serilog sink named "File"; throws when the
+        // section, that sink or that argument is absent.
         var serilogConfig = Config.GetSection("Serilog").Get<SerilogConfiguration>();
-        var config = serilogConfig.WriteTo.Where(x => x.Name.Equals("File")).FirstOrDefault();
-        var path = config.Args.GetValueSafely("path");
+        var config = serilogConfig?.WriteTo.Where(x => x.Name.Equals("File")).FirstOrDefault();
+        var path = config?.Args?.GetValueSafely("path");
         if (path != null)
         {
             return path!;
@@ -112,9 +112,10 @@ public class Configuration
 
         // Determinar o arquivo de configurações
         var profile = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT");
-        // The file is opened by relative name, so it resolves against the current working
-        // directory rather than the base directory used for reading.
-        var configFile = "Development".Equals(profile) ? "appsettings.Development.json" : "appsettings.json";
+        // The file is taken from the base directory, where the settings are read from, whatever
+        // the current working directory is.
+        var configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            "Development".Equals(profile) ? "appsettings.Development.json" : "appsettings.json");
 
         // Ler conteúdo das configurações
         var json = File.ReadAllText(configFile);
